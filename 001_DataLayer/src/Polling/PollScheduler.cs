@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using DataLayer.Data;
+using DataLayer.Logging;
+
+
+namespace DataLayer.Polling
+{
+    /// <summary>
+    /// Runs poll callbacks from one pool thread that checks every five seconds for due times.
+    /// </summary>
+    internal class PollScheduler
+    {
+        private readonly Dictionary<long, List<PollTask>> _scheduledPolls = new Dictionary<long, List<PollTask>>();
+        private readonly object _scheduledPollsLock = new object();
+        private bool enabled = true;
+        private readonly TimeSpan WaitTime = TimeSpan.FromSeconds(5);
+        private readonly object _waitObject = new object();
+
+
+        public PollScheduler(string serverId)
+        {
+   
+            ThreadPool.QueueUserWorkItem(TimerLoop);
+        }
+
+        public void SchedulePoll(PollTask poll, DateTime time)
+        {
+            Log.Debug("Scheduling task for " + poll.EventLogPollerId);
+            // A scheduler stopped earlier is restarted by the next scheduled poll.
+            if (!enabled)
+            {
+                enabled = true;
+                ThreadPool.QueueUserWorkItem(TimerLoop);
+            }
+
+            // Polls due at the exact same moment share one list under one key.
+            long time2 = time.ToFileTimeUtc();
+
+            lock (_scheduledPollsLock)
+            {
+                if (!_scheduledPolls.ContainsKey(time2))
+                {
+                    _scheduledPolls[time2] = new List<PollTask>();
+                }
+                _scheduledPolls[time2].Add(poll);
+            }
+        }
+
+        /// <summary>
+        /// The pulse wakes the waiting loop at once instead of after the full wait.
+        /// </summary>
+        public void Stop()
+        {
+            enabled = false;
+            lock (_waitObject)
+            {
+                Monitor.Pulse(_waitObject);
+            }
+        }
+
+        private void TimerLoop(object dummy)
+        {           
+            while (enabled)
+            {
+                lock (_waitObject)
+                {
+                    // waits for the next timer tick
+                    if (Monitor.Wait(_waitObject, WaitTime))
+                        break;
+                }
+
+                var timeoutsToRemove = new List<long>();
+
+                lock (_scheduledPollsLock)
+                {
+                    foreach (long time in _scheduledPolls.Keys)
+                    {
+                        // Callbacks run inside the lock, so a callback that calls SchedulePoll
+                        // blocks until the loop is done.
+                        if (time < DateTime.Now.ToFileTimeUtc())
+                        {
+                            foreach (PollTask poll in _scheduledPolls[time])
+                            {
+                                Log.Debug("Running task for " + poll.EventLogPollerId);
+                                poll.PollCallback(poll.EventLogPollerId);                                          
+                            
+                            }
+                            timeoutsToRemove.Add(time);
+                        }
+                    }
+                }
+                // at the end we remove them in a separate lock
+                lock (_scheduledPollsLock)
+                {
+                    foreach (long timeout in timeoutsToRemove)
+                    {
+                        _scheduledPolls.Remove(timeout);
+                    }
+                }
+            }
+        }
+    }
+}

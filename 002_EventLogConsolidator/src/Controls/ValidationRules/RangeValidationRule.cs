@@ -1,0 +1,30 @@
+using System.Globalization;
+using System.Windows.Controls;
+
+namespace EventLogConsolidator.Controls.ValidationRules
+{
+    /// <summary>
+    /// ValidationRule that checkes if input value is in specified range
+    /// </summary>
+    public class RangeValidationRule : ValidationRule
+    {
+        public int Min { get; set; }
+        public int Max { get; set; }
+
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            string error = null;
+            int val = 0;
+
+            // Text that does not parse leaves val at 0, so it passes whenever 0 lies within
+            // Min..Max. Both bounds are inclusive.
+            int.TryParse(value.ToString(), out val);
+            if (val < Min || val > Max)
+            {
+                error = string.Format("Please enter value in range from {0} to {1}", Min, Max);
+            }
+
+            return new ValidationResult(error == null, error);
+        }
+    }
+}

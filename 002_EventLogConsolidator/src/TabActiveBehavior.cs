@@ -1,0 +1,72 @@
+using System;
+using System.Windows;
+
+namespace EventLogConsolidator
+{
+    public class TabItemDescriptor
+    {
+        public bool IsDynamic { get; set; }
+    }
+
+    /// <summary>
+    /// DependencyObject has no routed-event API. UIElement and ContentElement each have their own,
+    /// so calls are dispatched by type. Any other type is silently ignored.
+    /// </summary>
+    internal static class RoutedEventHelper
+    {
+        internal static void RaiseEvent(DependencyObject target, RoutedEventArgs args)
+        {
+            System.Windows.UIElement elem = target as System.Windows.UIElement;
+            if (elem != null)
+            {
+                elem.RaiseEvent(args);
+            }
+            else
+            {
+                System.Windows.ContentElement elem2 = target as System.Windows.ContentElement;
+                if (elem2 != null)
+                {
+                    elem2.RaiseEvent(args);
+                }
+            }
+        }
+
+        internal static void AddHandler(DependencyObject element, RoutedEvent routedEvent, Delegate handler)
+        {
+            System.Windows.UIElement elem = element as System.Windows.UIElement;
+            if (elem != null)
+            {
+                elem.AddHandler(routedEvent, handler);
+            }
+            else
+            {
+                System.Windows.ContentElement elem2 = element as System.Windows.ContentElement;
+                if (elem2 != null)
+                {
+                    elem2.AddHandler(routedEvent, handler);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only removes a handler when it is passed the same delegate instance that AddHandler
+        /// registered for that event.
+        /// </summary>
+        internal static void RemoveHandler(DependencyObject element, RoutedEvent routedEvent, Delegate handler)
+        {
+            System.Windows.UIElement elem = element as System.Windows.UIElement;
+            if (elem != null)
+            {
+                elem.RemoveHandler(routedEvent, handler);
+            }
+            else
+            {
+                System.Windows.ContentElement elem2 = element as System.Windows.ContentElement;
+                if (elem2 != null)
+                {
+                    elem2.RemoveHandler(routedEvent, handler);
+                }
+            }
+        }
+    }
+}
