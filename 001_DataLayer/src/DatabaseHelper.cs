@@ -9,7 +9,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 
-using Logging;
+using static DataLayer.Logging;
 using DataLayer.Data;
 
 namespace DataLayer

@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using EventLogConsolidator.LocalizationManager;
 using Microsoft.Win32;
 using System.Runtime.Remoting.Channels.Ipc;

@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using DataLayer.Data;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using DataLayer.Polling;
 
 using EventLogEntryType = System.Diagnostics.EventLogEntryType;

@@ -1,5 +1,5 @@
 using DataLayer.Data;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using EventLogConsolidator.Controls;
 using System;
 using System.Collections;

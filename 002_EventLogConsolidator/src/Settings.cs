@@ -3,7 +3,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using Microsoft.Win32;
 using System.Data.Common;
 using System.Collections.Generic;

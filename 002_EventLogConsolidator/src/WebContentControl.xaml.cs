@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.Windows.Input;
 using System.Reflection;
 using System.Windows.Navigation;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 
 namespace EventLogConsolidator
 {

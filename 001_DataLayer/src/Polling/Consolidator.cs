@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using DataLayer.Data;
 using DataLayer.Helpers;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using System.IO;
 using System.Reflection;
 using System.Threading;

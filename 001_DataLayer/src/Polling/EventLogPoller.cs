@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using DataLayer.Data;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 
 namespace DataLayer.Polling
 {
@@ -440,8 +440,6 @@ namespace DataLayer.Polling
         {
             try
             {
-                Thread.CurrentThread.Name = threadName.ToString();
-
                 int newIndex;
                 DateTime currentTime = DateTime.Now;
 

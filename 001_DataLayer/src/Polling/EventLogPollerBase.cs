@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using Logging;
+using static DataLayer.Logging;
 using DataLayer.Data;
 
 namespace DataLayer.Polling
@@ -256,8 +256,7 @@ namespace DataLayer.Polling
             // Status is set before queuing so a second Poll call is rejected while this one runs.
             Status = PollerStatus.ReadingData;
             
-            //Ideally thread should not have a name at all. Highly undesirable feature for a worker thread
-            //process. Actually it does not even need to be a thread. Just offers an easier programming model.
+            // A pool thread keeps a name once given, so the name only travels as the state.
             ThreadPool.QueueUserWorkItem(new WaitCallback(PollInternal),
                           				 "Poll thread for EventLogPoller " + UniqueId);
         }

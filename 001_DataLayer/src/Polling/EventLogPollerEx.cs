@@ -6,7 +6,7 @@ using System.Security;
 using System.Text;
 using System.Threading;
 using DataLayer.Data;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 
 namespace DataLayer.Polling
 {
@@ -197,9 +197,6 @@ namespace DataLayer.Polling
         {
             try
             {
-                // Add the name to the thread.
-                Thread.CurrentThread.Name = threadName.ToString();
-
                 // The poll time is captured before the query runs and becomes the next LastPoll.
                 // Because the range is start-inclusive and end-exclusive, consecutive polls join
                 // up without overlap.

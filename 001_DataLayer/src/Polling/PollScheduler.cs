@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using DataLayer.Data;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 
 
 namespace DataLayer.Polling

@@ -1,6 +1,6 @@
 using System;
 using DataLayer.Data;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 
 namespace DataLayer.Polling
 {

@@ -15,7 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DataLayer.Data;
 using DataLayer.Helpers;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using WinForms= System.Windows.Forms;
 using System.Globalization;
 

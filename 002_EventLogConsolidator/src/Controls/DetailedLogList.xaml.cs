@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using EventLogConsolidator.Adorners;
 using EventLogConsolidator.Helpers;
 

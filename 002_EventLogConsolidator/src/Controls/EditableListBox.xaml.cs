@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 using WcfTester;
 using Brushes = System.Windows.Media.Brushes;
 

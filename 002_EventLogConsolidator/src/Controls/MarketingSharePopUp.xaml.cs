@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Diagnostics;
-using DataLayer.Logging;
+using static DataLayer.Logging;
 
 
 namespace EventLogConsolidator.Controls

@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace EventLogConsolidator.Tests
+{
+    /// <summary>
+    /// Points Mono's EventLog at a folder of the tests' own and writes entries into a test log.
+    /// </summary>
+    public static class EventLogStore
+    {
+        public const string LogName = "ElcTestLog";
+        public const string Source = "ElcTestSource";
+        private static readonly object _lock = new object();
+
+        static EventLogStore()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                string folder = Path.Combine(Path.GetTempPath(), "elc-eventlog-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
+            }
+            if (!EventLog.SourceExists(Source))
+            {
+                EventLog.CreateEventSource(Source, LogName);
+            }
+        }
+
+        public static void Write(string message, EventLogEntryType type, int eventId)
+        {
+            lock (_lock)
+            {
+                EventLog.WriteEntry(Source, message, type, eventId);
+                // Entries a few milliseconds apart keep their order by time.
+                Thread.Sleep(20);
+            }
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            DateTime limit = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > limit) return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+    }
+}
