@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using DataLayer.Data;
 using static DataLayer.Logging;
 using DataLayer.Polling;
+using DataLayer.BinaryLogic;
 
 using EventLogEntryType = System.Diagnostics.EventLogEntryType;
 

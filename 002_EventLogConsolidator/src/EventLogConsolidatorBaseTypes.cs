@@ -39,4 +39,16 @@ namespace EventLogConsolidator
         Loading,
         NoData
     }
+
+    /// <summary>
+    /// The controller's callback to the window; the parameters depend on the response.
+    /// </summary>
+    public delegate void ResponseAction(ControllerResponse action, params object[] parameters);
+
+    public enum SaveServerAction
+    {
+        None,
+        SaveOnly,
+        SaveAdnNew
+    }
 }

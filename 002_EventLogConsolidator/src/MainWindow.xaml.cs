@@ -1108,7 +1108,7 @@ namespace EventLogConsolidator
             Settings.CheckLoadSettings();
 
             cbLoggingLevel.SelectedItem = (TraceLevel)Settings.LoggingLevel;
-            Log.UpdateLevel(Settings.LoggingLevel);
+            Logging.UpdateLevel(Settings.LoggingLevel);
             cboShowException.IsChecked = Settings.ShowDebugWindowOnError;
             cboShowTrayNotifications.IsChecked = Settings.ShowTrayNotifications;
             cboOverrideGraphicAcceleration.IsChecked = Settings.SoftwareGraphicsOverride;
@@ -1686,8 +1686,8 @@ namespace EventLogConsolidator
         }
 
         /// <summary>
-        /// Activates the first period with a matching status. VeryLast marks the historical load as
-        /// complete.
+        /// Activates the first period with a matching status. LastMonthLoaded, the last status the
+        /// pollers raise, marks the historical load as complete.
         /// </summary>
         private void EnableTimeFilterValue(DataLayer.Polling.PollerHistoricalStatus pollerHistoricalStatus)
         {
@@ -1697,7 +1697,7 @@ namespace EventLogConsolidator
                 if (tp != null && tp.PollerHistoricalStatus == pollerHistoricalStatus)
                 {
                     tp.IsActive = true;
-                    if (pollerHistoricalStatus == DataLayer.Polling.PollerHistoricalStatus.VeryLast)
+                    if (pollerHistoricalStatus == DataLayer.Polling.PollerHistoricalStatus.LastMonthLoaded)
                     {
                         historicalDataLoaded = true;
                         ctrlDataLoadingControl.Status = TaskProcessStatus.Ok;

@@ -17,8 +17,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Input;
-using EventLogConsolidator.Core.BusinessClasses;
-using EventLogConsolidator.Core.ByteHandlers;
 using Infragistics.UltraChart.Core.Layers;
 using Infragistics.UltraChart.Core.Primitives;
 using Infragistics.UltraChart.Data.Series;

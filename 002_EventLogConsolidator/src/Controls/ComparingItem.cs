@@ -20,6 +20,12 @@ namespace EventLogConsolidator.Controls {
 		}
 
 		/// <summary>
+		/// An empty placeholder row facing an entry of the other server.
+		/// </summary>
+		public ComparingItem() {
+		}
+
+		/// <summary>
 		/// Unmatched items stay transparent; matched ones are tinted by severity, with a new brush
 		/// on every read.
 		/// </summary>

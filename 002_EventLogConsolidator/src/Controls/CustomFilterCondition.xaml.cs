@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
 using System.ComponentModel;
-using EventLogConsolidator.Controls.Wizard;
 using System.Collections;
 using DataLayer.BinaryLogic;
 

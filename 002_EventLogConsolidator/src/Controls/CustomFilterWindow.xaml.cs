@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
 using System.Linq;
+using DataLayer.BinaryLogic;
 
 namespace EventLogConsolidator.Controls
 {

@@ -10,8 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using static DataLayer.Logging;
-using EventLogConsolidator.Adorners;
-using EventLogConsolidator.Helpers;
 
 namespace EventLogConsolidator.Controls
 {

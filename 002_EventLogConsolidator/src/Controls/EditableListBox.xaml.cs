@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using static DataLayer.Logging;
-using WcfTester;
 using Brushes = System.Windows.Media.Brushes;
 
 namespace EventLogConsolidator.Controls
