@@ -50,8 +50,8 @@ namespace EventLogConsolidator
                 servers = Section(root, "Servers").Elements("Server").Select(s => new ServerInformation
                 {
                     Host = (string)s.Attribute("Host"),
-                    PollingInterval = TimeSpan.Parse((string)s.Attribute("PollingInterval")),
-                    MaxHistory = TimeSpan.Parse((string)s.Attribute("MaxHistory")),
+                    PollingInterval = (TimeSpan)s.Attribute("PollingInterval"),
+                    MaxHistory = (TimeSpan)s.Attribute("MaxHistory"),
                     Credentials = new UserCredentials
                     {
                         Domain = (string)s.Attribute("Domain"),

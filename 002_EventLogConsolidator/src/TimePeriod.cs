@@ -45,7 +45,11 @@ namespace EventLogConsolidator
         /// </summary>
         public TimeSpan Period
         {
-            get { return DateTime.Now - StartTime; }
+            get
+            {
+                DateTime now = DateTime.Now;
+                return now - _start(now);
+            }
         }
 
         public bool IsActive
