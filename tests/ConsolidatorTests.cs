@@ -14,6 +14,7 @@ namespace EventLogConsolidator.Tests
     {
         private static ServerInformation LocalServer()
         {
+            EventLogStore.Open();
             var server = new ServerInformation { Host = "localhost", PollingInterval = TimeSpan.FromSeconds(1) };
             server.Credentials = new UserCredentials { Domain = "", Name = "", Password = "" };
             return server;

@@ -28,6 +28,13 @@ namespace EventLogConsolidator.Tests
             }
         }
 
+        /// <summary>
+        /// Sets the store up before a test reads logs without writing any.
+        /// </summary>
+        public static void Open()
+        {
+        }
+
         public static void Write(string message, EventLogEntryType type, int eventId)
         {
             lock (_lock)
