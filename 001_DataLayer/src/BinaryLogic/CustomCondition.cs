@@ -17,7 +17,7 @@ namespace DataLayer.BinaryLogic
     }
 
     /// <summary>
-    /// One filter condition: a column is the value. Is is the only operand. The value may be a
+    /// One filter condition: the column must equal the value (Is is the only operand). The value may be a
     /// number, a string or an EventLogEntryType.
     /// </summary>
     public class CustomCondition
