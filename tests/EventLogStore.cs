@@ -39,8 +39,10 @@ namespace EventLogConsolidator.Tests
         {
             lock (_lock)
             {
+                // The store stamps entries by a coarser clock than DateTime.Now: entries kept
+                // apart from each other and from a poll's reading of the clock keep their order.
+                Thread.Sleep(20);
                 EventLog.WriteEntry(Source, message, type, eventId);
-                // Entries a few milliseconds apart keep their order by time.
                 Thread.Sleep(20);
             }
         }
