@@ -54,6 +54,7 @@ namespace EventLogConsolidator.Controls
                     _items.CollectionChanged -= _items_CollectionChanged;
                     _items = value;
                     _items.CollectionChanged += _items_CollectionChanged;
+                    lstLogEntries.ItemsSource = _items;
                 }
             }
         }
