@@ -518,7 +518,7 @@ namespace EventLogConsolidator
 
         /// <summary>
         /// Does nothing until InitializeControls has created _servers. With ServerToEdit null the
-        /// server is added; otherwise ServerToEdit is replaced by it.
+        /// server is added; otherwise ServerToEdit is replaced by it and the next call adds again.
         /// </summary>
         public void AddServer(ServerInformation server)
         {
@@ -555,6 +555,7 @@ namespace EventLogConsolidator
 
                     UpdateServer(server);                    
                     ResetPolling();
+                    ServerToEdit = null;
 
                     Log.Debug(string.Format("Server updated:{0}", server.Host));
                 }

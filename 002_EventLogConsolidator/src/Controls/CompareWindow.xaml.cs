@@ -369,7 +369,9 @@ namespace EventLogConsolidator.Controls
             var thread =
                 new Thread(() => OnUpdateRequest(startTime, endTime)) { IsBackground = true };
             // The controls are disabled and ComparingInProgress is set before the thread starts,
-            // so a Close click during the request acts as cancel.
+            // so a Close click during the request acts as cancel. A cancel of an earlier request
+            // is cleared, so this one's results are shown.
+            this.Cancel = false;
             this.UpdateUiBeforeLoad();
             thread.Start();
         }
