@@ -64,7 +64,7 @@ namespace EventLogConsolidator.Tests
                 { HistoricalPeriods.Yesterday, before.AddDays(-1).Date },
                 { HistoricalPeriods.ThisWeek, before.AddDays(-(int)before.DayOfWeek) },
                 { HistoricalPeriods.LastWeek, before.AddDays(-7) },
-                { HistoricalPeriods.ThisMonth, before.AddDays(-before.Day) },
+                { HistoricalPeriods.ThisMonth, before.Date.AddDays(1 - before.Day) },
                 { HistoricalPeriods.LastMonth, before.AddMonths(-1) }
             };
             foreach (var pair in expected)

@@ -74,7 +74,30 @@ namespace EventLogConsolidator.Tests
             try
             {
                 consolidator.AddServer(LocalServer());
+                // Neither an unknown ID nor a server removed before its history counts any more.
+                var other = LocalServer();
+                other.Host = Environment.MachineName;
+                consolidator.RemoveServer(consolidator.AddServer(other));
+                consolidator.RemoveServer("SP[unknown]");
                 Assert.True(EventLogStore.WaitFor(() => raised.Contains(PollerHistoricalStatus.LastMonthLoaded), 60));
+            }
+            finally
+            {
+                consolidator.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void ServerThatCannotBeReadCountsAsReady()
+        {
+            var consolidator = new Consolidator();
+            var server = LocalServer();
+            server.Credentials.Password = null;
+            try
+            {
+                consolidator.AddServer(server);
+                Assert.True(EventLogStore.WaitFor(consolidator.IsReady, 30));
+                Assert.Empty(consolidator.GetConsolidatedEvents(DateTime.Now.AddHours(-1), DateTime.Now));
             }
             finally
             {

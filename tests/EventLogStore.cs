@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace EventLogConsolidator.Tests
@@ -44,6 +45,25 @@ namespace EventLogConsolidator.Tests
                 Thread.Sleep(20);
                 EventLog.WriteEntry(Source, message, type, eventId);
                 Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Writes an entry into a log of its own and dates it back: the store dates an entry by
+        /// the time of its file.
+        /// </summary>
+        public static void WriteAt(string log, string message, DateTime written)
+        {
+            lock (_lock)
+            {
+                string source = log + "Source";
+                if (!EventLog.SourceExists(source))
+                {
+                    EventLog.CreateEventSource(source, log);
+                }
+                EventLog.WriteEntry(source, message, EventLogEntryType.Information, 5);
+                string folder = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), log);
+                File.SetLastWriteTime(Directory.GetFiles(folder).OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).Last(), written);
             }
         }
 

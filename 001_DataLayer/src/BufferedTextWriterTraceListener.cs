@@ -91,6 +91,7 @@ namespace DataLayer
 
         public override void Close()
         {
+            Flush();
             base.Close();
         }
     }

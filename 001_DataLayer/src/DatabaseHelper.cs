@@ -134,7 +134,11 @@ namespace DataLayer
 				
 						if (file.Exists)
 						{
-							// Any earlier connection is replaced without being closed.
+							// Any earlier connection is closed before it is replaced.
+							if (conn != null)
+							{
+								conn.Close();
+							}
 							conn = new OleDbConnection(string.Format(DB_CONNECTION_FORMAT, file.FullName));
 							conn.Open();
 						}
@@ -206,7 +210,7 @@ namespace DataLayer
 					command.Parameters.AddWithValue("@EndDate", endTime);
 					command.Parameters["@EndDate"].OleDbType = OleDbType.Date;
 					
-					OleDbDataReader resultReader = command.ExecuteReader();
+					using OleDbDataReader resultReader = command.ExecuteReader();
 
 					while (resultReader.Read())
 					{
@@ -299,7 +303,7 @@ namespace DataLayer
 				
 				// The always-false filter fetches only the table schema so the DataTable gets the
 				// Events columns without reading data.
-				OleDbDataAdapter dataAdapter = new OleDbDataAdapter("SELECT * FROM Events WHERE 1 = 0", conn);
+				using OleDbDataAdapter dataAdapter = new OleDbDataAdapter("SELECT * FROM Events WHERE 1 = 0", conn);
 				
 				dataAdapter.Fill(table);
 				
@@ -342,7 +346,7 @@ namespace DataLayer
 			
 				// The builder derives the INSERT from the schema select; Update then sends one
 				// insert per Added row.
-				OleDbCommandBuilder cb = new OleDbCommandBuilder(dataAdapter);
+				using OleDbCommandBuilder cb = new OleDbCommandBuilder(dataAdapter);
 							
 				dataAdapter.InsertCommand = cb.GetInsertCommand(true);
 				

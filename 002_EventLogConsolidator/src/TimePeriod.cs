@@ -86,7 +86,7 @@ namespace EventLogConsolidator
         public static readonly TimePeriod Yesterday = new TimePeriod("Yesterday", Hour, PollerHistoricalStatus.YesterdayLoaded, now => now.AddDays(-1).Date, now => now.Date);
         public static readonly TimePeriod ThisWeek = new TimePeriod("This Week", Day, PollerHistoricalStatus.ThisWeekLoaded, now => now.AddDays(-(int)now.DayOfWeek), now => now);
         public static readonly TimePeriod LastWeek = new TimePeriod("Last Week", Day, PollerHistoricalStatus.LastWeekLoaded, now => now.AddDays(-7), now => now);
-        public static readonly TimePeriod ThisMonth = new TimePeriod("This Month", Day, PollerHistoricalStatus.ThisMonthLoaded, now => now.AddDays(-now.Day), now => now);
+        public static readonly TimePeriod ThisMonth = new TimePeriod("This Month", Day, PollerHistoricalStatus.ThisMonthLoaded, now => now.Date.AddDays(1 - now.Day), now => now);
         public static readonly TimePeriod LastMonth = new TimePeriod("Last Month", Day, PollerHistoricalStatus.LastMonthLoaded, now => now.AddMonths(-1), now => now);
     }
 }

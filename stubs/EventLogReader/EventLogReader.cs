@@ -32,7 +32,7 @@ namespace System.Diagnostics.Eventing.Reader
     /// <summary>
     /// A connection to a host's event logs; credentials are kept, the local store asks for none.
     /// </summary>
-    public class EventLogSession
+    public class EventLogSession : IDisposable
     {
         public EventLogSession(string server, string domain, string user, SecureString password, SessionAuthentication logOnType)
         {
@@ -40,6 +40,10 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         internal string Server { get; private set; }
+
+        public void Dispose()
+        {
+        }
 
         public IEnumerable<string> GetLogNames()
         {

@@ -22,12 +22,12 @@ namespace DataLayer.Helpers
             // the old API; other exceptions propagate, including a null password.
             try
             {
-                SecureString securedPassword = new SecureString();
+                using SecureString securedPassword = new SecureString();
                 foreach (char c in password)
                 {
                     securedPassword.AppendChar(c);
                 }
-                var session = new EventLogSession(host, domain, username, securedPassword, SessionAuthentication.Default);
+                using var session = new EventLogSession(host, domain, username, securedPassword, SessionAuthentication.Default);
                 session.GetLogNames();
             }
             catch(EventLogException)

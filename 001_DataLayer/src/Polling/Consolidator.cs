@@ -110,6 +110,7 @@ namespace DataLayer.Polling
         public void RemoveServer(string serverId)
         {
             int pollersCount = 0;
+            ServerPoller removed = null;
             lock (_pollersLock)
             {
                 if (_pollers.ContainsKey(serverId))
@@ -118,18 +119,36 @@ namespace DataLayer.Polling
                     _pollers.Remove(serverId);
                     UnregisterEvents(poller);
                     poller.Shutdown();
-                    pollersCount = _pollers.Count;
+                    removed = poller;
                 }
                 else
                 {
                     Log.Warn("Cannot remove poller " + serverId + ". The ID does not exist.");
                 }
+                pollersCount = _pollers.Count;
             }
+            // Read before _historyLock is taken: the poller holds its own lock while it raises.
+            var reported = removed == null ? null : removed.GetReportedHistory();
             // The history counters are cleared only once the last poller is gone. The min dates
-            // are kept.
-            if (pollersCount == 0)
+            // are kept. Until then, a removed poller stops counting for the statuses it has not
+            // reported.
+            lock (_historyLock)
             {
-                _pollersHistoryLoad.Clear();
+                if (pollersCount == 0)
+                {
+                    _pollersHistoryLoad.Clear();
+                }
+                else if (removed != null)
+                {
+                    foreach (var status in _pollersHistoryLoad.Keys.Except(reported).ToList())
+                    {
+                        _pollersHistoryLoad[status]--;
+                        if (_pollersHistoryLoad[status] == 0)
+                        {
+                            OnHistorucalDataLoaded(new HistoricalDataLoadedEventArgs(status, _pollersMinDates[status]));
+                        }
+                    }
+                }
             }
         }
 

@@ -150,7 +150,7 @@ namespace DataLayer.Polling
                     }
 
                     //this month
-                    DateTime thisMonthDate = date.AddDays(-1 * day);
+                    DateTime thisMonthDate = date.Date.AddDays(1 - day);
                     if (_lastHistoryDate > thisMonthDate)
                     {
                         datesToCheck.Push(thisMonthDate);
@@ -256,6 +256,7 @@ namespace DataLayer.Polling
             EventLogEntryCollection eventLogEntries = _eventLog.Entries;
 
             DateTime lastAcceptedTime = lastAccepted;
+            DateTime storedFrom = DateTime.MaxValue;
 
             // Starts at Today and counts up in step with each popped boundary, so the enum order
             // must match the push order in StartLoadingHistory.
@@ -276,6 +277,9 @@ namespace DataLayer.Polling
                         {
                             _logEntries.AddRange(dbEntries);
                         }
+                        // Rows come newest first: from the oldest one up to the first boundary the
+                        // log's entries are already held, so the scan does not collect them again.
+                        storedFrom = dbEntries[dbEntries.Count - 1].TimeWritten;
                     }
 
                     // An index below zero or past the end restarts the scan at the newest entry.
@@ -285,6 +289,7 @@ namespace DataLayer.Polling
                     }
 
                     lastAcceptedTime = datesToCheck.Pop();
+                    DateTime storedUntil = lastAcceptedTime;
 
                     for (int counter = startIndex; counter >= 0; counter--)
                     {
@@ -293,7 +298,29 @@ namespace DataLayer.Polling
                             EventLogEntry eventLogEntry = eventLogEntries[counter];
                             DateTime eventTime = eventLogEntry.TimeWritten;
 
-                            if (eventTime >= lastAcceptedTime)
+                            // Entries with InstanceId zero or below are still collected but never
+                            // move the scan to the next boundary.
+                            bool movesScan = eventLogEntry.InstanceId > 0;
+
+                            // One entry can lie past several boundaries; each one crossed is
+                            // reported in turn.
+                            while (movesScan && datesToCheck.Count > 0 && eventTime < lastAcceptedTime)
+                            {
+                                AddHistoryEntries(newEvents, newHistoryEvents);
+                                OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs((PollerHistoricalStatus)status,
+                                                                                         lastAcceptedTime));
+                                lastAcceptedTime = datesToCheck.Pop();
+                                status++;
+                            }
+                            if (movesScan && datesToCheck.Count == 0 && eventTime < lastAcceptedTime)
+                            {
+                                AddHistoryEntries(newEvents, newHistoryEvents);
+                                break;
+                            }
+
+                            // Collected after the boundaries it crossed, so an entry older than one
+                            // boundary but newer than the next joins the next batch.
+                            if (eventTime >= lastAcceptedTime && (eventTime < storedFrom || eventTime >= storedUntil))
                             {
                                 newEvents.Add(new EventLogEntryDescriptor
                                 {
@@ -303,26 +330,6 @@ namespace DataLayer.Polling
                                     UserName = eventLogEntry.UserName
                                 });
                             }
-
-                            // Entries with InstanceId zero or below are still collected but never
-                            // move the scan to the next boundary.
-                            if (eventLogEntry.InstanceId <= 0) continue;
-
-                            // One entry can lie past several boundaries; each one crossed is
-                            // reported in turn.
-                            while (datesToCheck.Count > 0 && eventTime < lastAcceptedTime)
-                            {
-                                AddHistoryEntries(newEvents, newHistoryEvents);
-                                OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs((PollerHistoricalStatus)status,
-                                                                                         lastAcceptedTime));
-                                lastAcceptedTime = datesToCheck.Pop();
-                                status++;
-                            }
-                            if (datesToCheck.Count == 0 && eventTime < lastAcceptedTime)
-                            {
-                                AddHistoryEntries(newEvents, newHistoryEvents);
-                                break;
-                            }
                         }
                         catch (Exception ex)
                         {
@@ -331,6 +338,8 @@ namespace DataLayer.Polling
                                 ex);
                         }
                     }
+                    // The scan can reach the oldest entry before it crosses the last boundary.
+                    AddHistoryEntries(newEvents, newHistoryEvents);
                 }
             }
             catch (Exception ex)
@@ -402,23 +411,24 @@ namespace DataLayer.Polling
                     _logEntries.AddRange(entries);
                 }
 
-                // Takes entries as oldest first; the first and last TimeWritten bound the span
-                // already in the database.
-                DateTime lastEvent = entries[entries.Count - 1].TimeWritten;
-                DateTime firstEvent = entries[0].TimeWritten;
+                // Takes entries as newest first, as the database returns them; the first and last
+                // TimeWritten bound the span already in the database.
+                DateTime lastEvent = entries[0].TimeWritten;
+                DateTime firstEvent = entries[entries.Count - 1].TimeWritten;
 
                 if (endDate < firstEvent)
                 {
                     descriptors.AddRange(GetEntries(endDate, firstEvent, -1, out newIndex));
                 }
 
-                // Estimate of the log index after the stored span, found by skipping back over as
-                // many entries as the database returned.
-                int newStartIndex = newIndex - entries.Count;
+                // The gap after the stored span is read back from the newest entry. The history load
+                // resumes where the earlier gap's scan stopped, or else where this one stopped.
+                int newStartIndex;
 
                 if (lastEvent < startDate)
                 {
-                    descriptors.AddRange(GetEntries(lastEvent, startDate, newStartIndex, out newIndex));
+                    descriptors.AddRange(GetEntries(lastEvent, startDate, -1, out newStartIndex));
+                    if (newIndex < 0) newIndex = newStartIndex;
                 }
             }
             else

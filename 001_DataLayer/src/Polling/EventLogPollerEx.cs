@@ -46,7 +46,9 @@ namespace DataLayer.Polling
                 }
 
                 // The session keeps its own copy of the credentials, so the SecureString can be
-                // disposed right after the session is built.
+                // disposed right after the session is built. A session of an earlier initialization
+                // is closed first.
+                _session?.Dispose();
                 _session = new EventLogSession(ServerInformation.Host, ServerInformation.Credentials.Domain, ServerInformation.Credentials.Name, password, SessionAuthentication.Default);
                 password.Dispose();
 
@@ -167,7 +169,8 @@ namespace DataLayer.Polling
                 // first log name, which means _logNames must not be empty here.
                 // TolerateQueryErrors lets the other logs still return results when one of them
                 // cannot be queried.
-                var eventLogReader = new EventLogReader(new EventLogQuery(_logNames.ElementAt(0), PathType.LogName, queryString) { ReverseDirection = true, TolerateQueryErrors = true, Session = _session });
+                // The records are not disposed: each descriptor reads its record later on.
+                using var eventLogReader = new EventLogReader(new EventLogQuery(_logNames.ElementAt(0), PathType.LogName, queryString) { ReverseDirection = true, TolerateQueryErrors = true, Session = _session });
 
                 var entry = eventLogReader.ReadEvent();
                 while (entry != null)
@@ -188,6 +191,9 @@ namespace DataLayer.Polling
             catch (Exception e)
             {
                 Log.Error(string.Format("{0}:Can not anylog entry", LogName), e);
+                // A failed query fails the caller, so a poll keeps its LastPoll and the poller is
+                // restarted from there.
+                throw;
             }
 
             return returnValue;
@@ -241,10 +247,8 @@ namespace DataLayer.Polling
                     {
                         OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs(PollerHistoricalStatus.LastMonthLoaded, monthAgo));
                     }
-                    // This goes back dayOfMonth days, which lands on the last day of the previous
-                    // month at the current time of day. For example, on the 15th at 10:00 it gives
-                    // the last day of the previous month at 10:00.
-                    DateTime beginningOfMonth = endDate.AddDays(-1 * dayOfMonth);
+                    // The first day of this month at 00:00.
+                    DateTime beginningOfMonth = endDate.Date.AddDays(1 - dayOfMonth);
                     if (_lastHistoryDate > beginningOfMonth)
                     {
                         periods.Push(beginningOfMonth);
@@ -352,9 +356,11 @@ namespace DataLayer.Polling
                     }
 
                     var eventsToStore = new List<ILogEntryDescriptor>();
-                    // Each step loads the range from the current period start up to the previous
-                    // boundary. Every finished period is added to the shared list and reported as
-                    // soon as it arrives, rather than waiting for the whole month.
+                    // Each step loads the range from the current period start up to the oldest
+                    // boundary loaded so far. The boundaries are not always in order (the week
+                    // starts today on a Sunday), and a period that starts later than that is
+                    // already loaded. Every finished period is added to the shared list and
+                    // reported as soon as it arrives, rather than waiting for the whole month.
                     while (true)
                     {
                         var loadedEvents = GetEntries(start, startDate);
@@ -368,7 +374,10 @@ namespace DataLayer.Polling
                         {
                             break;
                         }
-                        startDate = start;
+                        if (start < startDate)
+                        {
+                            startDate = start;
+                        }
                         start = periods.Pop();
                         periodIndex++;
                     }

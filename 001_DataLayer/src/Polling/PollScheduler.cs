@@ -15,6 +15,7 @@ namespace DataLayer.Polling
         private readonly Dictionary<long, List<PollTask>> _scheduledPolls = new Dictionary<long, List<PollTask>>();
         private readonly object _scheduledPollsLock = new object();
         private bool enabled = true;
+        private int _loops;
         private readonly TimeSpan WaitTime = TimeSpan.FromSeconds(5);
         private readonly object _waitObject = new object();
 
@@ -54,6 +55,8 @@ namespace DataLayer.Polling
         public void Stop()
         {
             enabled = false;
+            // A loop busy running callbacks misses the pulse; the count ends it all the same.
+            _loops++;
             lock (_waitObject)
             {
                 Monitor.Pulse(_waitObject);
@@ -62,7 +65,8 @@ namespace DataLayer.Polling
 
         private void TimerLoop(object dummy)
         {           
-            while (enabled)
+            int loop = _loops;
+            while (enabled && loop == _loops)
             {
                 lock (_waitObject)
                 {
@@ -75,10 +79,11 @@ namespace DataLayer.Polling
 
                 lock (_scheduledPollsLock)
                 {
-                    foreach (long time in _scheduledPolls.Keys)
+                    foreach (long time in new List<long>(_scheduledPolls.Keys))
                     {
-                        // Callbacks run inside the lock, so a callback that calls SchedulePoll
-                        // blocks until the loop is done.
+                        // Callbacks run inside the lock, which this thread may enter again: a
+                        // callback that calls SchedulePoll adds to the dictionary, so its keys
+                        // are copied first.
                         if (time < DateTime.Now.ToFileTimeUtc())
                         {
                             foreach (PollTask poll in _scheduledPolls[time])

@@ -34,6 +34,7 @@ namespace DataLayer.Polling
         private Dictionary<PollerHistoricalStatus, int> _pollersHistoryLoad = new Dictionary<PollerHistoricalStatus, int>();
         private Dictionary<PollerHistoricalStatus, DateTime> _pollersMinDates = new Dictionary<PollerHistoricalStatus, DateTime>();
         private PollerStatus _status;
+        private readonly List<PollerHistoricalStatus> _reportedHistory = new List<PollerHistoricalStatus>();
         private readonly Dictionary<string, int> _restarts = new Dictionary<string, int>();
         private object _restartsLock = new object();
 
@@ -94,7 +95,20 @@ namespace DataLayer.Polling
                 // sets Status to Ready when done.
                 Status = PollerStatus.Initializing;
                 _scheduler = new PollScheduler(this.UniqueId);
-                Thread initThread = new Thread(InitializeInternal);
+                // A host that cannot be read leaves this poller in Error instead of ending the
+                // process.
+                Thread initThread = new Thread(() =>
+                {
+                    try
+                    {
+                        InitializeInternal();
+                    }
+                    catch (Exception e)
+                    {
+                        Logging.Log.Error("Cannot initialize " + UniqueId, e);
+                        Status = PollerStatus.Error;
+                    }
+                });
                 initThread.Name = "Init thread for ServerPoller " + this.UniqueId;
                 initThread.IsBackground = true;
                 initThread.Start();
@@ -293,8 +307,21 @@ namespace DataLayer.Polling
         protected void OnHistorucalDataLoaded(HistoricalDataLoadedEventArgs historicalDataLoadedArgs)
         {
             Logging.Log.Debug("Historical data loaded changed: " + historicalDataLoadedArgs.NewStatus);
+            // Both callers hold _historyLock.
+            _reportedHistory.Add(historicalDataLoadedArgs.NewStatus);
             HistoricalDataLoadedEventHandler handler = HistoricalDataLoaded;
             if (handler != null) handler(this, historicalDataLoadedArgs);
+        }
+
+        /// <summary>
+        /// The historical statuses this server has announced so far.
+        /// </summary>
+        public List<PollerHistoricalStatus> GetReportedHistory()
+        {
+            lock (_historyLock)
+            {
+                return new List<PollerHistoricalStatus>(_reportedHistory);
+            }
         }
 
         /// <summary>
@@ -320,6 +347,7 @@ namespace DataLayer.Polling
                 {
                     _availableLogs.Add(item.Log);
                 }
+                item.Dispose();
             }    
             // The new API uses one poller for all logs. The old API uses one poller per log.
             if (useNewApi)
@@ -471,7 +499,7 @@ namespace DataLayer.Polling
         
         /// <summary>
         /// Returns false when there are no pollers or any poller is still Created or Initializing.
-        /// A poller in Error counts as ready.
+        /// A poller in Error counts as ready, and so does this one once its initialization failed.
         /// </summary>
         public bool IsReady()
         {
@@ -485,7 +513,7 @@ namespace DataLayer.Polling
                                                 eventPoller.Status == PollerStatus.Error);
                 }
             }
-            return false;
+            return Status == PollerStatus.Error;
         }
     }
 }
