@@ -231,7 +231,7 @@ namespace EventLogConsolidator
         private IEnumerable<LogEntryWrapper> MatchedEvents(IEventLog logEntryWrapper, IEnumerable<LogEntryWrapper> events)
         {
             return events
-                        .Where(w => w.EventID == logEntryWrapper.EventID && (w.Source.Equals("Any", StringComparison.InvariantCultureIgnoreCase)
+                        .Where(w => w.EventID == logEntryWrapper.EventID && (logEntryWrapper.Source.Equals("Any", StringComparison.InvariantCultureIgnoreCase)
                         || (w.Source.Equals(logEntryWrapper.Source, StringComparison.InvariantCultureIgnoreCase)))).ToList();
         }
 
@@ -509,7 +509,7 @@ namespace EventLogConsolidator
             }
 
             var alerts = _alerts.Select<object, AlertDescriptor>(o => o as AlertDescriptor).ToList();
-            var alert = MatchedAlerts(logEntryWrapper, alerts).First();
+            var alert = MatchedAlerts(logEntryWrapper, alerts).FirstOrDefault();
             if (alert != null)
             {
                 alert.Silenced = onOff;
@@ -536,11 +536,13 @@ namespace EventLogConsolidator
                     _servers.Add(new ServerInfromationWrapper(nextIndex, server, uniqieId, ServerChanged));
                     _needItemsClear = true;
 
-                    // The first server starts the poller and subscribes to historical loads. Later
-                    // additions restart polling so the new server's events are fetched.
+                    // The first server starts the poller and subscribes to historical loads, once
+                    // however often all servers were removed. Later additions restart polling so
+                    // the new server's events are fetched.
                     if (!hasServers)
                     {
                         StartPolling();
+                        _consolidator.HistoricalDataLoaded -= _consolidator_HistoricalDataLoaded;
                         _consolidator.HistoricalDataLoaded += _consolidator_HistoricalDataLoaded;
                     }
                     else

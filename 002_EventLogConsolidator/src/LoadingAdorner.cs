@@ -104,12 +104,12 @@ namespace EventLogConsolidator
 
         protected override void OnRender(DrawingContext drawingContext)
         {
-            // The rectangle starts at the top-left margin, and only the right and bottom margins
-            // are subtracted from its size: a 400x300 element with margin 10 gives a rectangle at
-            // 10,10 of size 390x290.
+            // The rectangle starts at the top-left margin, and all four margins are subtracted
+            // from its size: a 400x300 element with margin 10 gives a rectangle at 10,10 of size
+            // 380x280.
             drawingContext.DrawRectangle(this.Color, null, new Rect(
                 new Point(LockAreaMargin.Left, LockAreaMargin.Top),
-                new Size(AdornedElement.RenderSize.Width - LockAreaMargin.Right, AdornedElement.RenderSize.Height - LockAreaMargin.Bottom)));
+                new Size(AdornedElement.RenderSize.Width - LockAreaMargin.Left - LockAreaMargin.Right, AdornedElement.RenderSize.Height - LockAreaMargin.Top - LockAreaMargin.Bottom)));
 
             base.OnRender(drawingContext);
         }

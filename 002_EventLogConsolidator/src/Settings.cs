@@ -405,27 +405,31 @@ namespace EventLogConsolidator
         /// </summary>
         public static void SaveSettings()
         {
-			// *** Making changes to these settings affects the data stored in the local settings file.  Changing something to the
-			//		settings object will not trigger a save on the file.
-            if (_tabLastViewed != null)
+            // Under the same lock as the readers, so the map is not changed while it is written.
+            lock (_lock)
             {
-                // Writes the format LoadSettings parses. Two tabs give "a=<date>|b=<date>" once
-                // the trailing '|' is trimmed.
-                string values = string.Empty;
-                foreach (KeyValuePair<string, DateTime> pair in _tabLastViewed)
+				// *** Making changes to these settings affects the data stored in the local settings file.  Changing something to the
+				//		settings object will not trigger a save on the file.
+                if (_tabLastViewed != null)
                 {
-                    values += pair.Key.Trim().ToLowerInvariant() + "=" + pair.Value.ToString() + "|";
+                    // Writes the format LoadSettings parses. Two tabs give "a=<date>|b=<date>" once
+                    // the trailing '|' is trimmed.
+                    string values = string.Empty;
+                    foreach (KeyValuePair<string, DateTime> pair in _tabLastViewed)
+                    {
+                        values += pair.Key.Trim().ToLowerInvariant() + "=" + pair.Value.ToString() + "|";
+                    }
+                    if (values.EndsWith("|"))
+                    {
+                        values = values.TrimEnd('|');
+                    }
+                    _settings.TabDates = values;
                 }
-                if (values.EndsWith("|"))
-                {
-                    values = values.TrimEnd('|');
-                }
-                _settings.TabDates = values;
+                // Requires _settings to be loaded already. It stays null until CheckLoadSettings has
+                // run once.
+                _settings.Save();
+                LoadSettings(); // reload to pick up any changes to the settings outside of the UI
             }
-            // Requires _settings to be loaded already. It stays null until CheckLoadSettings has
-            // run once.
-            _settings.Save();
-            LoadSettings(); // reload to pick up any changes to the settings outside of the UI
         }
 
 		/// <summary>

@@ -106,6 +106,11 @@ namespace EventLogConsolidator
             {
                 DisplayError();
             }
+            // Closing the response, whatever its status, gives its connection back.
+            if (response != null)
+            {
+                response.Close();
+            }
         }
 
         private void DisplayError()

@@ -119,10 +119,15 @@ namespace EventLogConsolidator.Controls
                 return _chartValues;
             }
             // A null value is ignored. Items already in the new collection are not drawn; only
-            // later changes reach the chart.
+            // later changes reach the chart. The old collection is let go with its series.
             set
             {
                 if (value == null) return;
+                if (_chartValues != null)
+                {
+                    _chartValues.CollectionChanged -= ChartValuesCollectionChanged;
+                    ClearSeries();
+                }
                 _chartValues = value;
                 _chartValues.CollectionChanged += ChartValuesCollectionChanged;
                 chartToolTip.ClearValue(Popup.IsOpenProperty);

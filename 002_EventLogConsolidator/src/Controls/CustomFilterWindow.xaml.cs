@@ -143,7 +143,7 @@ namespace EventLogConsolidator.Controls
             }
 
             // Renumbers the rows 0..n-1 in child order, so no gap remains and later deletes target
-            // the right definition.
+            // the right definition. The row that becomes the first hides its "or" marker.
             int RowIndex = 0;
             foreach (var item in this.grdConditionContainer.Children)
             {
@@ -151,6 +151,10 @@ namespace EventLogConsolidator.Controls
                 if (childInView != null)
                 {
                     childInView.SetValue(Grid.RowProperty, RowIndex);
+                    if (RowIndex == 0)
+                    {
+                        childInView.IsOrVisible = Visibility.Hidden;
+                    }
                     RowIndex++;
                 }
             }

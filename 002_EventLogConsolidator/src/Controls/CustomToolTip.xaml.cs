@@ -64,7 +64,7 @@ namespace EventLogConsolidator.Controls
         /// </summary>
         public CustomPopupPlacement[] placePopup(Size popupSize, Size targetSize, Point offset)
         {
-            var screenHeight = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height;
+            var screenHeight = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom;
             var screenWidth = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Width;
             var mousePosition = PointToScreen(Mouse.GetPosition(this));
             CustomPopupPlacement placement1;

@@ -193,7 +193,11 @@ namespace EventLogConsolidator.Controls
                                           Level = logitem.Level
                                       };
 
-                    Dispatcher.BeginInvoke(new Action(() => container.ReviewItem = details));
+                    // Threads can finish out of order: only the selected item's details are shown.
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (lstLogEntries.SelectedItem == logitem) container.ReviewItem = details;
+                    }));
                 }
             }
             catch (Exception e)
@@ -203,8 +207,12 @@ namespace EventLogConsolidator.Controls
             finally
             {
                 // This runs in finally so the spinner is hidden even when logitem is null or
-                // building the details fails.
-                Dispatcher.BeginInvoke(new Action(() => adorner.Visibility = Visibility.Collapsed));
+                // building the details fails; not while another selected item still loads.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (lstLogEntries.SelectedItem == logitem || !(lstLogEntries.SelectedItem is LogEntryWrapper))
+                        adorner.Visibility = Visibility.Collapsed;
+                }));
             }
         }
 

@@ -399,11 +399,10 @@ namespace EventLogConsolidator.Controls
                             this.Items.Insert(index, _filterDialog.Filter);
                             lstFiltersList.SelectedIndex = index;
                         }
+                        // Raised only for an accepted edit. Its payload is the edited filter.
+                        OnActionRequest(ControlRequest.EditFilter, _filterDialog.Filter);
                     }
                     _filterDialog = null;
-                    // This request is raised after the dialog closes, whether it was accepted or
-                    // cancelled. Its payload is the filter that was selected before editing.
-                    OnActionRequest(ControlRequest.EditFilter, filter);
                 }
             }
         }

@@ -105,9 +105,9 @@ namespace EventLogConsolidator.Controls
             retVal = this.IsNumericText(hypothenticalText) && this.IsInRange(hypothenticalText);
 
             //we are not allowing leading zeros
-            if (retVal && hypothenticalText.Length > 1 && hypothenticalText[0] == '0')
+            if (retVal && hypothenticalText.Length > 1 && hypothenticalText[0] == '0' && char.IsDigit(hypothenticalText[1]))
             {
-                // "07" is rejected while "0" on its own is accepted.
+                // "07" is rejected while "0" on its own and a fraction such as "0.5" are accepted.
                 retVal = false;
             }
 
@@ -119,11 +119,10 @@ namespace EventLogConsolidator.Controls
         /// </summary>
         private bool IsInRange(string data)
         {
-            int i = 0;
+            double i = 0;
             bool retVal = true;
-            // Text that does not parse as an int, such as "1.5" in double mode or a number beyond
-            // the int range, is not range-checked here.
-            if (int.TryParse(data, out i))
+            // Parsed as a double, so a fraction such as "1.5" in double mode is range-checked too.
+            if (double.TryParse(data, out i))
             {
                 if (this.MaxValue != null)
                 {

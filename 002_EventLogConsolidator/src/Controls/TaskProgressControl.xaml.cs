@@ -18,17 +18,16 @@ namespace EventLogConsolidator.Controls
         public string TaskDescription
         {
             get { return (string)this.GetValue(TaskDescriptionProperty); }
-            // The text is copied only in this CLR setter. Bindings and SetValue bypass it, so they
-            // do not update the shown text.
+            // The shown text follows the property, so bindings and SetValue update it as well.
             set
             {
                 this.SetValue(TaskDescriptionProperty, value);
-                this.tbTaskDestription.Text = TaskDescription;
             }
         }
 
         public static readonly DependencyProperty TaskDescriptionProperty =
-            DependencyProperty.Register("TaskDescription", typeof(String), typeof(TaskProgressControl));
+            DependencyProperty.Register("TaskDescription", typeof(String), typeof(TaskProgressControl),
+                new PropertyMetadata((d, e) => ((TaskProgressControl)d).tbTaskDestription.Text = (string)e.NewValue));
 
         #endregion
 

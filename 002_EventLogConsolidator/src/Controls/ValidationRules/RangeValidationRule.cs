@@ -16,10 +16,8 @@ namespace EventLogConsolidator.Controls.ValidationRules
             string error = null;
             int val = 0;
 
-            // Text that does not parse leaves val at 0, so it passes whenever 0 lies within
-            // Min..Max. Both bounds are inclusive.
-            int.TryParse(value.ToString(), out val);
-            if (val < Min || val > Max)
+            // Text that does not parse fails as well. Both bounds are inclusive.
+            if (!int.TryParse(value.ToString(), out val) || val < Min || val > Max)
             {
                 error = string.Format("Please enter value in range from {0} to {1}", Min, Max);
             }
