@@ -33,7 +33,7 @@ namespace DataLayer
             this.Write(message + "\r\n");
         }
 
-        private void OnTimerTick(object status)
+        private void WriteBufferedMessages(object status)
         {
             List<string> copy;
             // The buffer is swapped out under the lock so writers are not held up during file I/O.
@@ -85,7 +85,7 @@ namespace DataLayer
 
         public override void Flush()
         {
-            OnTimerTick(null);
+            WriteBufferedMessages(null);
             base.Flush();
         }
 

@@ -28,7 +28,7 @@ namespace DataLayer
 		/// </summary>
 		private static object _lockObject = new object();
 		
-		private static Dictionary<string, int> _serrversIDs = null;
+		private static Dictionary<string, int> _serversIDs = null;
 		
 		private static bool _caching = false;
 		
@@ -50,16 +50,12 @@ namespace DataLayer
 			}
 		}
 
-		private static bool IsCashingEnabled()
+		private static bool IsCachingEnabled()
 		{
-			bool result = false;
-		
 			lock (_lockObject)
 			{
-				result = _caching;
+				return _caching;
 			}
-		
-			return result;
 		}
 		
 		#region Members
@@ -71,14 +67,10 @@ namespace DataLayer
 		{
 			get
 			{
-				bool result = false;
-
 				lock (_lockObject)
 				{
-					result = (conn != null && (conn.State == ConnectionState.Open));
+					return conn != null && conn.State == ConnectionState.Open;
 				}
-				
-				return result;
 			}
 		}
 
@@ -92,7 +84,7 @@ namespace DataLayer
 		{
 			// With caching off the file is never opened, so every other method returns early
 			// through IsDbOpen.
-			if (!IsCashingEnabled())
+			if (!IsCachingEnabled())
 			{
 				return;
 			}
@@ -163,7 +155,7 @@ namespace DataLayer
 		{	
 			hasError = false;
 			
-			if (!IsCashingEnabled() || !IsDbOpen)
+			if (!IsCachingEnabled() || !IsDbOpen)
 			{
 				return new List<ILogEntryDescriptor>();
 			}
@@ -262,7 +254,7 @@ namespace DataLayer
 		public static void ArchiveData(DateTime oldEventsDate)
 		{
 			// Deletes every cached entry older than the given date, for all servers and logs.
-			if (!IsCashingEnabled() || !IsDbOpen)
+			if (!IsCachingEnabled() || !IsDbOpen)
 			{
 				return;
 			}
@@ -286,7 +278,7 @@ namespace DataLayer
 
 		public static void AddEvents(string serverIPorHost, IEnumerable<ILogEntryDescriptor> newEvents)
 		{	
-			if (!IsCashingEnabled() || !IsDbOpen)
+			if (!IsCachingEnabled() || !IsDbOpen)
 			{
 				return;
 			}
@@ -307,12 +299,10 @@ namespace DataLayer
 				
 				dataAdapter.Fill(table);
 				
-				foreach(ILogEntryDescriptor entryDescriptor in newEvents)
+				foreach(ILogEntryDescriptor newEntry in newEvents)
 				{
 					try
 					{
-						DataLayer.Data.ILogEntryDescriptor newEntry = entryDescriptor;
-						
 						DataRow row = table.NewRow();
 		
 						// Null strings are stored as empty strings.

@@ -28,9 +28,9 @@ namespace DataLayer.Polling
         private Dictionary<PollerHistoricalStatus, int> _pollersHistoryLoad = new Dictionary<PollerHistoricalStatus, int>();
         private Dictionary<PollerHistoricalStatus, DateTime> _pollersMinDates = new Dictionary<PollerHistoricalStatus, DateTime>();
 
-        public Consolidator(bool isCachingEnabled, bool IsHistoryEnabled)
+        public Consolidator(bool isCachingEnabled, bool isHistoryEnabled)
         {
-            _isHistoryEnabled = IsHistoryEnabled;
+            _isHistoryEnabled = isHistoryEnabled;
             DatabaseHelper.SetCaching(isCachingEnabled);
             if (isCachingEnabled && !DatabaseHelper.IsDbOpen)
             {
@@ -89,11 +89,11 @@ namespace DataLayer.Polling
                     var typedStatus = (PollerHistoricalStatus)status;
                     if (!_pollersMinDates.ContainsKey(typedStatus))
                     {
-                        _pollersMinDates.Add((PollerHistoricalStatus)status, DateTime.MaxValue);
+                        _pollersMinDates.Add(typedStatus, DateTime.MaxValue);
                     }
                     if (!_pollersHistoryLoad.ContainsKey(typedStatus))
                     {
-                        _pollersHistoryLoad.Add((PollerHistoricalStatus)status, 1);
+                        _pollersHistoryLoad.Add(typedStatus, 1);
                     }
                     else
                     {
@@ -145,7 +145,7 @@ namespace DataLayer.Polling
                         _pollersHistoryLoad[status]--;
                         if (_pollersHistoryLoad[status] == 0)
                         {
-                            OnHistorucalDataLoaded(new HistoricalDataLoadedEventArgs(status, _pollersMinDates[status]));
+                            OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs(status, _pollersMinDates[status]));
                         }
                     }
                 }
@@ -258,13 +258,13 @@ namespace DataLayer.Polling
                     }
                     if (_pollersHistoryLoad[e.NewStatus] == 0)
                     {
-                        OnHistorucalDataLoaded(new HistoricalDataLoadedEventArgs(e.NewStatus, _pollersMinDates[e.NewStatus]));
+                        OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs(e.NewStatus, _pollersMinDates[e.NewStatus]));
                     }
                 }
             }
         }
 
-        protected void OnHistorucalDataLoaded(HistoricalDataLoadedEventArgs historicalDataLoadedArgs)
+        protected void OnHistoricalDataLoaded(HistoricalDataLoadedEventArgs historicalDataLoadedArgs)
         {
             Log.Debug("Historical data loaded changed: " + historicalDataLoadedArgs.NewStatus );
             var handler = HistoricalDataLoaded;

@@ -24,7 +24,7 @@ namespace DataLayer.Polling
 
         private EventLogPoller() { }
 
-        public EventLogPoller(string serverId, ServerInformation serverInformation, string logName, bool IsHistoryEnabled)
+        public EventLogPoller(string serverId, ServerInformation serverInformation, string logName, bool isHistoryEnabled)
         {
             LogName = logName;
             ServerInformation = serverInformation;
@@ -36,7 +36,7 @@ namespace DataLayer.Polling
                 LogName);
 
             _serverId = serverId;
-            _isHistoryEnabled = IsHistoryEnabled;
+            _isHistoryEnabled = isHistoryEnabled;
 
             Log.Info("Created");
         }
@@ -249,7 +249,7 @@ namespace DataLayer.Polling
             int startIndex)
         {
             bool isExceptionOccured = false;
-            bool areEventsInDb;
+            bool hasError;
             var newEvents = new List<ILogEntryDescriptor>();
             var newHistoryEvents = new List<ILogEntryDescriptor>();
 
@@ -268,10 +268,10 @@ namespace DataLayer.Polling
                 {
                     // Get all events from DB and store em in order to avoid duplicates
                     List<ILogEntryDescriptor> dbEntries = DatabaseHelper.GetStoredEvents(_serverId, LogName,
-                                                                datesToCheck.Peek(), lastAccepted, out areEventsInDb);
+                                                                datesToCheck.Peek(), lastAccepted, out hasError);
 
                     // Add events load from DB 
-                    if (!areEventsInDb && dbEntries != null && dbEntries.Count > 0)
+                    if (!hasError && dbEntries != null && dbEntries.Count > 0)
                     {
                         lock (_logEntriesLock)
                         {
@@ -398,12 +398,12 @@ namespace DataLayer.Polling
                                                                                      DateTime endDate, out int newIndex)
         {
             newIndex = -1;
-            bool areEventsInDb;
+            bool hasError;
             List<ILogEntryDescriptor> entries = DatabaseHelper.GetStoredEvents(_serverId, LogName, startDate, endDate,
-                                                                               out areEventsInDb);
+                                                                               out hasError);
             var descriptors = new List<ILogEntryDescriptor>();
 
-            if (!areEventsInDb && entries != null && entries.Count > 0)
+            if (!hasError && entries != null && entries.Count > 0)
             {
                 // Add events load from DB 
                 lock (_logEntriesLock)

@@ -21,7 +21,7 @@ namespace DataLayer.Polling
         private EventLogSession _session;
         private string _queryFormat = string.Empty;
 
-        public EventLogPollerEx(string serverId, ServerInformation serverInformation, IEnumerable<string> logNames, bool IsHistoryEnabled)
+        public EventLogPollerEx(string serverId, ServerInformation serverInformation, IEnumerable<string> logNames, bool isHistoryEnabled)
         {
             LogName = "NewAPICommonPoller";
             ServerInformation = serverInformation;
@@ -29,7 +29,7 @@ namespace DataLayer.Polling
             UniqueId = string.Format("ELP[{0}\\{1}]]", ServerInformation.Host, LogName);
             _serverId = serverId;
             _logNames = logNames;
-            _isHistoryEnabled = IsHistoryEnabled;
+            _isHistoryEnabled = isHistoryEnabled;
             Log.Info("Created");
         }
 
@@ -38,10 +38,8 @@ namespace DataLayer.Polling
             try
             {
                 var password = new SecureString();
-                string pass = ServerInformation.Credentials.Password;
-                for (int i = 0; i < pass.Length; i++)
+                foreach (char c in ServerInformation.Credentials.Password)
                 {
-                    char c = pass[i];
                     password.AppendChar(c);
                 }
 
@@ -54,22 +52,21 @@ namespace DataLayer.Polling
 
                 var queryBuilder = new StringBuilder();
                 queryBuilder.AppendLine("<QueryList>");
-                int n = 0;
+                int queryId = 0;
                 foreach (var logName in _logNames)
                 {
                     // Each log gets its own Query element with an Id that counts up from zero. The
                     // doubled braces survive this Format call as {0} and {1}, which GetQueryString
                     // later fills with the start and end times. The range is start-inclusive and
                     // end-exclusive, so back-to-back ranges do not return the same event twice.
-                    queryBuilder.AppendLine(string.Format("<Query Id=\"{0}\" Path=\"{1}\"><Select Path=\"{1}\">*[System[TimeCreated[@SystemTime &gt;= '{{0}}' and @SystemTime &lt; '{{1}}']]]</Select></Query>", n, logName));
-                    n++;
+                    queryBuilder.AppendLine(string.Format("<Query Id=\"{0}\" Path=\"{1}\"><Select Path=\"{1}\">*[System[TimeCreated[@SystemTime &gt;= '{{0}}' and @SystemTime &lt; '{{1}}']]]</Select></Query>", queryId, logName));
+                    queryId++;
                 }
                 queryBuilder.AppendLine("</QueryList>");
                 _queryFormat = queryBuilder.ToString();
 
                 DateTime endDate = DateTime.Now;
-                DateTime startDate;
-                startDate = endDate - ServerInformation.MaxHistory;
+                DateTime startDate = endDate - ServerInformation.MaxHistory;
                 // On a repeat initialization, the entries loaded the first time are not fetched
                 // again. Only the history load is restarted, and only if it has not already
                 // finished.
@@ -85,16 +82,16 @@ namespace DataLayer.Polling
                 AddDebugLog(string.Format("Initialization- Preparing Data Load: End date{0}, Start date {1}", endDate.ToUniversalTime().ToString("s"), startDate.ToUniversalTime().ToString("s")));
                 var allEvents = new List<ILogEntryDescriptor>();
                 var eventsToStore = new List<ILogEntryDescriptor>();
-                bool noDataFromDb;
-                List<ILogEntryDescriptor> cashedEvents = DatabaseHelper.GetStoredEvents(_serverId, string.Empty, endDate, startDate, out noDataFromDb);
-                if (!noDataFromDb && cashedEvents != null && cashedEvents.Count > 0)
+                bool hasError;
+                List<ILogEntryDescriptor> cachedEvents = DatabaseHelper.GetStoredEvents(_serverId, string.Empty, endDate, startDate, out hasError);
+                if (!hasError && cachedEvents != null && cachedEvents.Count > 0)
                 {
                     AddDebugLog("Initialization: Some data loaded from DB");
                     // The cached list is taken to be newest first, the same order the reader
                     // returns with ReverseDirection. That makes the last item the oldest and the
                     // first item the newest.
-                    DateTime minDate = cashedEvents[cashedEvents.Count - 1].TimeWritten;
-                    DateTime maxDate = cashedEvents[0].TimeWritten;
+                    DateTime minDate = cachedEvents[cachedEvents.Count - 1].TimeWritten;
+                    DateTime maxDate = cachedEvents[0].TimeWritten;
 
                     // Only the edges the cache does not cover are fetched from the server. For
                     // example, with a cache of 09:00 to 11:00, a window of 08:00 to 12:00 fetches
@@ -107,7 +104,7 @@ namespace DataLayer.Polling
                         allEvents.AddRange(newEvents);
                         AddDebugLog("Initialization: First non cached range");
                     }
-                    allEvents.AddRange(cashedEvents);
+                    allEvents.AddRange(cachedEvents);
                     AddDebugLog("Initialization: Saved cashed events");
                     if (startDate < minDate)
                     {
@@ -207,16 +204,16 @@ namespace DataLayer.Polling
                 // Because the range is start-inclusive and end-exclusive, consecutive polls join
                 // up without overlap.
                 DateTime startTime = DateTime.Now;
-                List<ILogEntryDescriptor> last24HourItems = GetEntries(LastPoll, startTime);
+                List<ILogEntryDescriptor> newEntries = GetEntries(LastPoll, startTime);
                 Log.Debug(string.Format("Polling: Poll start: {0}", startTime.ToString("s")));
                 LastPoll = startTime;
 
                 lock (_logEntriesLock)
                 {
-                    _logEntries.AddRange(last24HourItems);
+                    _logEntries.AddRange(newEntries);
                 }
                 Status = PollerStatus.ResultsReady;
-                SaveDataToDb(last24HourItems);
+                SaveDataToDb(newEntries);
             }
             catch (Exception e)
             {
@@ -318,27 +315,27 @@ namespace DataLayer.Polling
                         startDate = _lastHistoryDate;
                     }
 
-                    bool noDataFromDb;
+                    bool hasError;
                     DateTime minDate = startDate;
                     // The stored events are requested from startDate back to monthAgo, with the
                     // newest assumed to come first. That is why the last item is taken as the
                     // oldest date covered.
-                    List<ILogEntryDescriptor> cashedEvents = DatabaseHelper.GetStoredEvents(_serverId, string.Empty, startDate, monthAgo, out noDataFromDb);
-                    if (!noDataFromDb && cashedEvents != null && cashedEvents.Count > 0)
+                    List<ILogEntryDescriptor> cachedEvents = DatabaseHelper.GetStoredEvents(_serverId, string.Empty, startDate, monthAgo, out hasError);
+                    if (!hasError && cachedEvents != null && cachedEvents.Count > 0)
                     {
                         lock (_logEntriesLock)
                         {
-                            _logEntries.AddRange(cashedEvents);
+                            _logEntries.AddRange(cachedEvents);
                         }
-                        minDate = cashedEvents[cashedEvents.Count - 1].TimeWritten;
+                        minDate = cachedEvents[cachedEvents.Count - 1].TimeWritten;
                     }
 
                     DateTime start = periods.Pop();
-                    int periodIndex = 1;
+                    int periodIndex = (int)PollerHistoricalStatus.Today;
                     // Periods whose start falls after the oldest cached date are already covered,
                     // so they are only reported. The cast expects the PollerHistoricalStatus
-                    // values to count up from 1 in the same newest-to-oldest order the periods are
-                    // popped.
+                    // values to count up from Today in the same newest-to-oldest order the periods
+                    // are popped.
                     while (start > minDate)
                     {
                         OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs((PollerHistoricalStatus)periodIndex, start));

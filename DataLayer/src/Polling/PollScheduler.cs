@@ -37,15 +37,15 @@ namespace DataLayer.Polling
             }
 
             // Polls due at the exact same moment share one list under one key.
-            long time2 = time.ToFileTimeUtc();
+            long fileTime = time.ToFileTimeUtc();
 
             lock (_scheduledPollsLock)
             {
-                if (!_scheduledPolls.ContainsKey(time2))
+                if (!_scheduledPolls.ContainsKey(fileTime))
                 {
-                    _scheduledPolls[time2] = new List<PollTask>();
+                    _scheduledPolls[fileTime] = new List<PollTask>();
                 }
-                _scheduledPolls[time2].Add(poll);
+                _scheduledPolls[fileTime].Add(poll);
             }
         }
 

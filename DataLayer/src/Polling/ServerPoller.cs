@@ -46,10 +46,10 @@ namespace DataLayer.Polling
         {
         }
 
-        public ServerPoller(ServerInformation hostInfo, bool IsHistoryEnabled)
+        public ServerPoller(ServerInformation hostInfo, bool isHistoryEnabled)
         {
             _serverInformation = hostInfo;
-            _isHistoryEnabled = IsHistoryEnabled;
+            _isHistoryEnabled = isHistoryEnabled;
             // For host "srv01" the id is "SP[srv01]".
             UniqueId = "SP[" + hostInfo.Host + "]";
             Status = PollerStatus.Created;
@@ -141,13 +141,12 @@ namespace DataLayer.Polling
             // Blocks, checking every 500 ms, until every poller is up to date with endDate. It
             // waits at least once, and never returns while a poller stays behind. With no pollers
             // it returns after one wait.
-            bool pollersUpToDates = false;
-            while (!pollersUpToDates)
+            bool pollersUpToDate = false;
+            while (!pollersUpToDate)
             {
                 lock (_pollersLock)
                 {
-                    List<EventLogPollerBase> pollers = this._pollers;
-                    pollersUpToDates = pollers.All(p => p.IsUpToDate(endDate));
+                    pollersUpToDate = _pollers.All(p => p.IsUpToDate(endDate));
                 }
                 Thread.Sleep(500);
             }
@@ -155,9 +154,8 @@ namespace DataLayer.Polling
             List<ILogEntryDescriptor> result;
             lock (_allEventsLock)
             {
-                List<ILogEntryDescriptor> list = this._allEvents;
                 // Both bounds are inclusive.
-                result = list.Where(ev => ev.TimeWritten >= startDate && ev.TimeWritten <= endDate).ToList();
+                result = _allEvents.Where(ev => ev.TimeWritten >= startDate && ev.TimeWritten <= endDate).ToList();
             }
             return result;
         }
@@ -211,7 +209,7 @@ namespace DataLayer.Polling
                                         _pollersMinDates.ContainsKey(pollerHistoricalStatus))
                                     {
                                         // inform that all pollers did their work
-                                        OnHistorucalDataLoaded(new HistoricalDataLoadedEventArgs(
+                                        OnHistoricalDataLoaded(new HistoricalDataLoadedEventArgs(
                                             pollerHistoricalStatus,
                                             _pollersMinDates[pollerHistoricalStatus]));
                                     }
@@ -231,7 +229,7 @@ namespace DataLayer.Polling
             }
             EventLogPollerBase newpoller = null;
                 
-            // OS analisýs
+            // OS analysis
             // 2k8 or 7 use new api
             // 2k3 or XP load old api
             if (OSHelper.UseNewApi(
@@ -288,7 +286,7 @@ namespace DataLayer.Polling
                         // get data from it
                         CollectResults(poller);
                         // inform that all pollers did their work
-                        OnHistorucalDataLoaded(
+                        OnHistoricalDataLoaded(
                             new HistoricalDataLoadedEventArgs(
                                 e.NewStatus,
                                 _pollersMinDates[e.NewStatus]));
@@ -304,7 +302,7 @@ namespace DataLayer.Polling
             if (handler != null) handler(this, statusChangedEventArgs);
         }
 
-        protected void OnHistorucalDataLoaded(HistoricalDataLoadedEventArgs historicalDataLoadedArgs)
+        protected void OnHistoricalDataLoaded(HistoricalDataLoadedEventArgs historicalDataLoadedArgs)
         {
             Logging.Log.Debug("Historical data loaded changed: " + historicalDataLoadedArgs.NewStatus);
             // Both callers hold _historyLock.
@@ -384,10 +382,10 @@ namespace DataLayer.Polling
                 }
             }
             // Prepare counters for logs with event history pool
-            int bufferInt = _pollers.Count;                
+            int pollersCount = _pollers.Count;                
             foreach (PollerHistoricalStatus historicalStatus in Enum.GetValues(typeof (PollerHistoricalStatus)))
             {
-                _pollersHistoryLoad.Add(historicalStatus, bufferInt);
+                _pollersHistoryLoad.Add(historicalStatus, pollersCount);
                 _pollersMinDates.Add(historicalStatus, DateTime.MaxValue);
             }
 
@@ -482,10 +480,9 @@ namespace DataLayer.Polling
             EventLogPollerBase poller;
             lock (_pollersLock)
             {
-                List<EventLogPollerBase> pollers = this._pollers;
                 // The id may be missing after a restart replaced the poller or Shutdown cleared
                 // the list.
-                poller = pollers.FirstOrDefault(p => p.UniqueId == pollerId);
+                poller = _pollers.FirstOrDefault(p => p.UniqueId == pollerId);
             }
             // Be safe and don't bombard with exceptions
             if (poller == null)
