@@ -30,19 +30,19 @@ namespace EventLogConsolidator
         {
             _icon = icon;
             _icon.Visibility = System.Windows.Visibility.Visible;
-            RestoreDefaulIcon();
+            RestoreDefaultIcon();
             if (!_icon.IsCreated)
             {
                 _icon.ForceCreate(false);
             }
         }
 
-        public static void AletNotifyIcon()
+        public static void AlertNotifyIcon()
         {
             SetImage(AlertIcon);
         }
 
-        public static void RestoreDefaulIcon()
+        public static void RestoreDefaultIcon()
         {
             AlertBalloonShown = false;
             SetImage(NormalIcon);

@@ -55,13 +55,13 @@ namespace EventLogConsolidator
             // safe
             if (passwordBox != null)
             {
-                // remove the handler to handle update from our peson, otherwise
+                // remove the handler to handle update from the view model, otherwise
                 // we will fire an PasswordChanged event when setting the Password
                 // in the background which we dont want for this scenario
                 passwordBox.PasswordChanged -= new RoutedEventHandler(PasswordChanged);
             }
 
-            // update password in box if we set "null" from our peson to empty
+            // update password in box if we set "null" from the view model to empty
             //http://stackoverflow.com/questions/1565412/null-reference-exception-when-updating-passwordbox-using-mvvm
             if (e.NewValue != null)
             {
@@ -80,7 +80,7 @@ namespace EventLogConsolidator
             }
 
             // when the BoundPassword attached property gets set to something like
-            // from our peson we want to reflect it in the PasswordBox so attach
+            // from the view model we want to reflect it in the PasswordBox so attach
             // the event handler again
             passwordBox.PasswordChanged += new RoutedEventHandler(PasswordChanged);
         }
@@ -96,7 +96,7 @@ namespace EventLogConsolidator
             // set a flag to indicate that we are updating the password
             _updating = true;
 
-            // set the value so it will update our peson
+            // set the value so it will update the view model
             SetBoundPassword(passwordBox, passwordBox.Password);
 
             // reset the flag

@@ -133,7 +133,7 @@ namespace EventLogConsolidator
             }
         }
 
-        public List<ServerInfromationWrapper> GetServersWrappertsList()
+        public List<ServerInfromationWrapper> GetServersWrappersList()
         {            
             return _servers == null ? new List<ServerInfromationWrapper>() : _servers.Select<object, ServerInfromationWrapper>(s => s as ServerInfromationWrapper).ToList();
         }
@@ -153,7 +153,7 @@ namespace EventLogConsolidator
             return _filters.ToList();
         }      
 
-        public List<ILogEntryDescriptor> GetComapringEvents(DateTime startDate, DateTime endDate)
+        public List<ILogEntryDescriptor> GetComparingEvents(DateTime startDate, DateTime endDate)
         {
             // Reads the current setting, unlike the poller, which uses the value read when it
             // started.
@@ -487,8 +487,8 @@ namespace EventLogConsolidator
         {
             if (onOff)
             {
-                int askAlertCount = MatchedAlertsCount(logEntryWrapper, _alerts.Select<object, AlertDescriptor>(o => o as AlertDescriptor).ToList());
-                if (askAlertCount == 0)
+                int alertCount = MatchedAlertsCount(logEntryWrapper, _alerts.Select<object, AlertDescriptor>(o => o as AlertDescriptor).ToList());
+                if (alertCount == 0)
                 {
                     AddAlertInternal(logEntryWrapper);
                 }
@@ -532,8 +532,8 @@ namespace EventLogConsolidator
                     int nextIndex = GetNextAvailableIndex();
                     _availableServerIndexes.Remove(nextIndex);
 
-                    string uniqieId = _consolidator.AddServer(server);
-                    _servers.Add(new ServerInfromationWrapper(nextIndex, server, uniqieId, ServerChanged));
+                    string uniqueId = _consolidator.AddServer(server);
+                    _servers.Add(new ServerInfromationWrapper(nextIndex, server, uniqueId, ServerChanged));
                     _needItemsClear = true;
 
                     // The first server starts the poller and subscribes to historical loads, once
@@ -580,15 +580,15 @@ namespace EventLogConsolidator
         /// The index is returned to the pool first. hasServers comes back false only when the last
         /// server was removed, and then the lists, chart and index pool are reset.
         /// </summary>
-        public void RemoveServer(ServerInfromationWrapper wrepper, out bool hasServers)
+        public void RemoveServer(ServerInfromationWrapper wrapper, out bool hasServers)
         {
             hasServers = true;
-            _availableServerIndexes.Add(wrepper.ServerIndex);
+            _availableServerIndexes.Add(wrapper.ServerIndex);
 
-            if (_servers.Contains(wrepper))
+            if (_servers.Contains(wrapper))
             {
-                _servers.Remove(wrepper);
-                _consolidator.RemoveServer(wrepper.ServerUniqueID);
+                _servers.Remove(wrapper);
+                _consolidator.RemoveServer(wrapper.ServerUniqueID);
 
                 if (_servers.Count == 0)
                 {
@@ -637,7 +637,7 @@ namespace EventLogConsolidator
                 }
             }
 
-            Log.Debug(string.Format("Server removed:{0}", wrepper.ServerName));
+            Log.Debug(string.Format("Server removed:{0}", wrapper.ServerName));
         }
 
         /// <summary>
@@ -825,9 +825,7 @@ namespace EventLogConsolidator
         private bool IsThreadValid()
         {
             var currentThread = Thread.CurrentThread;
-            bool isvalid = currentThread.ThreadState != ThreadState.Background || _pollingThread.Name.Equals(currentThread.Name);
-
-            return isvalid;
+            return currentThread.ThreadState != ThreadState.Background || _pollingThread.Name.Equals(currentThread.Name);
         }
 
         private void StartPolling()
@@ -1084,7 +1082,7 @@ namespace EventLogConsolidator
 
                 if (isvalid && !ignoreAlertPopup && !string.IsNullOrEmpty(alertMessage))
                 {
-                    AlertNotificationHelper.AletNotifyIcon();
+                    AlertNotificationHelper.AlertNotifyIcon();
                     AlertNotificationHelper.ShowAlertBalloon("New events received", alertMessage);
                 }
 
@@ -1166,7 +1164,7 @@ namespace EventLogConsolidator
                     {
 
                         ServerInfromationWrapper server = foundServer.First();
-                        LogEntryWrapper wrapper = new LogEntryWrapper(e, server); ;
+                        LogEntryWrapper wrapper = new LogEntryWrapper(e, server);
                         wrapper.Alert = MatchedAlertsCount(wrapper, alerts) > 0;
                         retVal.Add(wrapper);
 

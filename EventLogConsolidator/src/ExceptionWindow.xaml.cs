@@ -58,7 +58,7 @@ namespace EventLogConsolidator
         #endregion
 
         #region Ctrl event handlers
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }

@@ -78,7 +78,7 @@ namespace EventLogConsolidator
         }
         #endregion
 
-        #region Overriden MEthods
+        #region Overridden Methods
         protected override Visual GetVisualChild(int index)
         {
             if (index != 0)

@@ -123,11 +123,11 @@ namespace EventLogConsolidator
 
 		public string ImagePath { get { return ImageHelper.GetImagePathFromStatus(LogEntryDescriptor.EntryType); } }
 
-		public static string GetLevel(ILogEntryDescriptor LogEntryDescriptor)
+		public static string GetLevel(ILogEntryDescriptor descriptor)
 		{
 			// Enum.GetName returns null for a value not defined in EventLogEntryType, which is
 			// shown as "Unknown".
-			string level = Enum.GetName(typeof(EventLogEntryType), LogEntryDescriptor.EntryType);
+			string level = Enum.GetName(typeof(EventLogEntryType), descriptor.EntryType);
 			return string.IsNullOrEmpty(level) ? "Unknown" : level;
 		}
 

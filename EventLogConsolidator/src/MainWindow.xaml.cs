@@ -80,7 +80,7 @@ namespace EventLogConsolidator
             /// Replaced in LoadUserData by the registry check. OnClosing then uses it to record
             /// that the first run has happened.
             /// </summary>
-            private bool isAppRunFirsttime = true;
+            private bool isAppRunFirstTime = true;
         #endregion
 
         #region Constructor
@@ -107,10 +107,10 @@ namespace EventLogConsolidator
         #region Events     
              
         #region Menu
-            private void MenuItem_Click(object sender, RoutedEventArgs e)
+            private void OnOpenMIClick(object sender, RoutedEventArgs e)
             {
                 tcTabs.SelectedIndex = 0;
-                AlertNotificationHelper.RestoreDefaulIcon();
+                AlertNotificationHelper.RestoreDefaultIcon();
                 ActivateWindow();
             }
 
@@ -223,7 +223,7 @@ namespace EventLogConsolidator
 
         private void TrayClickedWhileAlertExists()
         {
-            AlertNotificationHelper.RestoreDefaulIcon();
+            AlertNotificationHelper.RestoreDefaultIcon();
             tcTabs.SelectedIndex = 0;
         }
 
@@ -296,7 +296,7 @@ namespace EventLogConsolidator
         
         #endregion
 
-        #region Intervace methods
+        #region Interface methods
 
         /// <summary>
         /// The window is made visible only when it was hidden to the tray, which is when
@@ -487,9 +487,9 @@ namespace EventLogConsolidator
             // Only the first period starts as active. The others are enabled through
             // EnableTimeFilter as historical data arrives. This changes the IsActive flag on the
             // shared HistoricalPeriods instance.
-            TimePeriod _timePeriod = HistoricalPeriods.LastHour;
-            _timePeriod.IsActive = true;
-            cbTimeFilters.Items.Add(_timePeriod);
+            TimePeriod lastHour = HistoricalPeriods.LastHour;
+            lastHour.IsActive = true;
+            cbTimeFilters.Items.Add(lastHour);
             cbTimeFilters.Items.Add(HistoricalPeriods.Today);
             cbTimeFilters.Items.Add(HistoricalPeriods.Last24Hours);
             cbTimeFilters.Items.Add(HistoricalPeriods.Yesterday);
@@ -537,8 +537,8 @@ namespace EventLogConsolidator
         private void LoadUserData()
         {
             List<AlertDescriptor> alertList = new List<AlertDescriptor>();           
-            isAppRunFirsttime = RegistryHelper.IsFirstRun();
-            if (isAppRunFirsttime)
+            isAppRunFirstTime = RegistryHelper.IsFirstRun();
+            if (isAppRunFirstTime)
             {
                 string pathPredefinedAlerts = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "predefinedalerts.xml");
                 List<AlertDescriptor> predefinedAlertsList = DataSaveHelper.LoadPredefinedAlerts(pathPredefinedAlerts);
@@ -618,7 +618,7 @@ namespace EventLogConsolidator
                     // form stays visible with a warning that lists the failed hosts.
                     if (isActive)
                     {
-                        btnBackToTesults.Visibility = System.Windows.Visibility.Visible;
+                        btnBackToResults.Visibility = System.Windows.Visibility.Visible;
                         ShowChartAndListScreen();
                     }
                     else
@@ -629,13 +629,13 @@ namespace EventLogConsolidator
                             ctrlTestProcess.Status = TaskProcessStatus.Warning;
                             // Example: hosts a and b give "Failed to log in to a,b servers." A
                             // single host uses "server".
-                            string serverPlualy = "servers";
+                            string serverPlural = "servers";
                             if (notActiveServerList.Count == 1)
                             {
-                                serverPlualy = "server";
+                                serverPlural = "server";
                             }
 
-                            ctrlTestProcess.TaskDescription = string.Format("Failed to log in to {0} {1}.", string.Join(",", notActiveServerList.ToArray()), serverPlualy);
+                            ctrlTestProcess.TaskDescription = string.Format("Failed to log in to {0} {1}.", string.Join(",", notActiveServerList.ToArray()), serverPlural);
                         }
                     }
                 }
@@ -672,7 +672,7 @@ namespace EventLogConsolidator
                 // Must run before CloseDB and Dispose because it reads every list from the
                 // controller.
                 SaveServersAlertsFilters();
-                if (isAppRunFirsttime)
+                if (isAppRunFirstTime)
                 {
                     // The first-run flag is written only on a saving close. If the application
                     // ends any other way, the next start is treated as a first run again and loads
@@ -780,8 +780,8 @@ namespace EventLogConsolidator
                 {
                     if (((TabItem)this.tcTabs.SelectedItem).Name == "tiSettings")
                     {
-                        string geerActiveStr = "pack://application:,,,/EventLogConsolidator;component/Images/gear2.png";
-                        imgSettingsGear.Source = new BitmapImage(new Uri(geerActiveStr));
+                        string gearActiveStr = "pack://application:,,,/EventLogConsolidator;component/Images/gear2.png";
+                        imgSettingsGear.Source = new BitmapImage(new Uri(gearActiveStr));
                     }
                     else
                     {
@@ -1297,7 +1297,7 @@ namespace EventLogConsolidator
                     ctrlTestProcess.TaskDescription = "Cancelling";
                 }
                 // there is not an existing thread, make sure all the data is valid and then start the process
-                else if (ValideteCredentilas() && ValidatePassword())
+                else if (ValidateCredentials() && ValidatePassword())
                 {
                     btnSaveServer.IsEnabled = false;
                     btnSaveAddServer.IsEnabled = false;
@@ -1318,7 +1318,7 @@ namespace EventLogConsolidator
         /// The bindings use Explicit updates, so they are pushed here. A Host or UserName setter
         /// that throws then shows up as HasError.
         /// </summary>
-        private bool ValideteCredentilas()
+        private bool ValidateCredentials()
         {
             tbUsername.GetBindingExpression(TextBox.TextProperty).UpdateSource();
             tbIPHost.GetBindingExpression(TextBox.TextProperty).UpdateSource();
@@ -1370,11 +1370,11 @@ namespace EventLogConsolidator
             if ((processController != null) && (processController.ServerToEdit != null))
             {
                 tbServer.Text = "Server";
-                tbServersCout.Text = processController.ServerToEdit.ServerIndex.ToString();
+                tbServersCount.Text = processController.ServerToEdit.ServerIndex.ToString();
             }
             else
             {
-                tbServersCout.Text = nextIndex == -1 ? "" : processController.GetNextAvailableIndex().ToString();
+                tbServersCount.Text = nextIndex == -1 ? "" : processController.GetNextAvailableIndex().ToString();
                 tbServer.Text = (nextIndex > 0) ? "Server" : "You can not add new server";
             }       
             lastTested = null;
@@ -1394,7 +1394,7 @@ namespace EventLogConsolidator
         /// </summary>
         private void SaveServer(SaveServerAction action)
         {
-            if (ValideteCredentilas() && ValidatePassword())
+            if (ValidateCredentials() && ValidatePassword())
             {
                 if ((lastTested == null) || !IsServerSame())
                 {
@@ -1404,9 +1404,9 @@ namespace EventLogConsolidator
                 {
                     AddServerAndUpdateUI(action);
                 }
-                if ((processController != null) && (processController.GetServersWrappertsList().Count > 0))
+                if ((processController != null) && (processController.GetServersWrappersList().Count > 0))
                 {
-                    btnBackToTesults.Visibility = System.Windows.Visibility.Visible;
+                    btnBackToResults.Visibility = System.Windows.Visibility.Visible;
                 }
             }
         }
@@ -1542,12 +1542,12 @@ namespace EventLogConsolidator
             RefreshAddServerScreen(SaveServerAction.SaveOnly);
             AddServerContainer.Visibility = Visibility.Visible;
             StatisticsContainer.Visibility = Visibility.Hidden;
-            btnBackToTesults.Visibility = Visibility.Hidden;
+            btnBackToResults.Visibility = Visibility.Hidden;
         }
 
         private void PrepareScreenForEditServer(ServerInfromationWrapper wrapper)
         {
-            tbServersCout.Text = wrapper.ServerIndex.ToString();
+            tbServersCount.Text = wrapper.ServerIndex.ToString();
             btnSaveServer.IsEnabled = true;
             btnSaveAddServer.IsEnabled = true;
             tbIPHost.Text = wrapper.Server.Host;
@@ -1562,7 +1562,7 @@ namespace EventLogConsolidator
             if (wrapper != null)
             {
                 tbServer.Text = "Server";
-                tbServersCout.Text = processController.ServerToEdit.ServerIndex.ToString();
+                tbServersCount.Text = processController.ServerToEdit.ServerIndex.ToString();
             }
         }
         
@@ -1662,7 +1662,7 @@ namespace EventLogConsolidator
                         ctrlDataLoadingControl.TaskDescription = firstTimePart;
                     }
                     firstTimeLoaded = true;
-                    lstFilterList.SetSoursecAndType(processController.GetDifferentLogTypes(), processController.GetDifferentSources());
+                    lstFilterList.SetSourcesAndTypes(processController.GetDifferentLogTypes(), processController.GetDifferentSources());
                     break;
 
                 case ControllerResponse.EnableTimeFilter:
@@ -1749,7 +1749,7 @@ namespace EventLogConsolidator
             }
         }
         
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnExport_Click(object sender, RoutedEventArgs e)
         {
            ExportDialog dlg = new ExportDialog(this, lstDetailedLogList.Items.ToList<LogEntryWrapper>(), ctrlChartContainer);
            if (processController != null)
@@ -1769,7 +1769,7 @@ namespace EventLogConsolidator
             }
         }
 
-        private void btnBackToTesults_Click(object sender, RoutedEventArgs e)
+        private void btnBackToResults_Click(object sender, RoutedEventArgs e)
         {
             AddServerContainer.Visibility = Visibility.Hidden;
             StatisticsContainer.Visibility = Visibility.Visible;
@@ -1779,17 +1779,17 @@ namespace EventLogConsolidator
         /// A new window every time. The field stays set so DataReceived can push new date bounds
         /// while the modal dialog is open.
         /// </summary>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void btnCompare_Click(object sender, RoutedEventArgs e)
         {
             compareWindow = new CompareWindow();
             compareWindow.MinAvailableDate = this.minPolledDate;
             compareWindow.MaxPolledDate = this.maxPolledDate;
-            compareWindow.ShowDialog(this, UpdateComparingEvents, processController.GetServersWrappertsList(), processController.GetFilters());
+            compareWindow.ShowDialog(this, UpdateComparingEvents, processController.GetServersWrappersList(), processController.GetFilters());
         }
 
         public void UpdateComparingEvents(DateTime startDate, DateTime endDate, Guid guid)
         {
-            compareWindow.UpdateEvents(processController.GetComapringEvents(startDate, endDate), guid);
+            compareWindow.UpdateEvents(processController.GetComparingEvents(startDate, endDate), guid);
         }
     }
 }

@@ -16,34 +16,34 @@ namespace EventLogConsolidator
     {
         internal static void RaiseEvent(DependencyObject target, RoutedEventArgs args)
         {
-            System.Windows.UIElement elem = target as System.Windows.UIElement;
-            if (elem != null)
+            System.Windows.UIElement uiElement = target as System.Windows.UIElement;
+            if (uiElement != null)
             {
-                elem.RaiseEvent(args);
+                uiElement.RaiseEvent(args);
             }
             else
             {
-                System.Windows.ContentElement elem2 = target as System.Windows.ContentElement;
-                if (elem2 != null)
+                System.Windows.ContentElement contentElement = target as System.Windows.ContentElement;
+                if (contentElement != null)
                 {
-                    elem2.RaiseEvent(args);
+                    contentElement.RaiseEvent(args);
                 }
             }
         }
 
         internal static void AddHandler(DependencyObject element, RoutedEvent routedEvent, Delegate handler)
         {
-            System.Windows.UIElement elem = element as System.Windows.UIElement;
-            if (elem != null)
+            System.Windows.UIElement uiElement = element as System.Windows.UIElement;
+            if (uiElement != null)
             {
-                elem.AddHandler(routedEvent, handler);
+                uiElement.AddHandler(routedEvent, handler);
             }
             else
             {
-                System.Windows.ContentElement elem2 = element as System.Windows.ContentElement;
-                if (elem2 != null)
+                System.Windows.ContentElement contentElement = element as System.Windows.ContentElement;
+                if (contentElement != null)
                 {
-                    elem2.AddHandler(routedEvent, handler);
+                    contentElement.AddHandler(routedEvent, handler);
                 }
             }
         }
@@ -54,17 +54,17 @@ namespace EventLogConsolidator
         /// </summary>
         internal static void RemoveHandler(DependencyObject element, RoutedEvent routedEvent, Delegate handler)
         {
-            System.Windows.UIElement elem = element as System.Windows.UIElement;
-            if (elem != null)
+            System.Windows.UIElement uiElement = element as System.Windows.UIElement;
+            if (uiElement != null)
             {
-                elem.RemoveHandler(routedEvent, handler);
+                uiElement.RemoveHandler(routedEvent, handler);
             }
             else
             {
-                System.Windows.ContentElement elem2 = element as System.Windows.ContentElement;
-                if (elem2 != null)
+                System.Windows.ContentElement contentElement = element as System.Windows.ContentElement;
+                if (contentElement != null)
                 {
-                    elem2.RemoveHandler(routedEvent, handler);
+                    contentElement.RemoveHandler(routedEvent, handler);
                 }
             }
         }

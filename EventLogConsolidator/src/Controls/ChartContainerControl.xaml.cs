@@ -68,11 +68,11 @@ namespace EventLogConsolidator.Controls
 
         private Point _startPoint = Point.Empty;
         private Point _stopPoint = Point.Empty;
-        private ChartLayerAppearance _okLayuer;
-        private ChartLayerAppearance _warnLayuer;
-        private ChartLayerAppearance _criticalLayuer;
+        private ChartLayerAppearance _okLayer;
+        private ChartLayerAppearance _warnLayer;
+        private ChartLayerAppearance _criticalLayer;
         private Timer _mouseMoveTimer;
-        private int srollPos = -1;
+        private int scrollPos = -1;
 
         private ObservableCollection<KeyValuePair<string, List<ChartServerInfo>>> _chartValues;
 
@@ -163,9 +163,9 @@ namespace EventLogConsolidator.Controls
         private void ClearSeries()
         {
             ultraChart.CompositeChart.Series.Clear();
-            _criticalLayuer.Series.Clear();
-            _warnLayuer.Series.Clear();
-            _okLayuer.Series.Clear();
+            _criticalLayer.Series.Clear();
+            _warnLayer.Series.Clear();
+            _okLayer.Series.Clear();
         }
 
         private void AddSeries(IList serversTimeInformation)
@@ -191,11 +191,11 @@ namespace EventLogConsolidator.Controls
             // Every entry adds one series to each layer, so the ok layer's series count equals the
             // number of time slots used for the scroll width.
             ultraChart.CompositeChart.Series.Add(critSer);
-            _criticalLayuer.Series.Add(critSer);
+            _criticalLayer.Series.Add(critSer);
             ultraChart.CompositeChart.Series.Add(warnSer);
-            _warnLayuer.Series.Add(warnSer);
+            _warnLayer.Series.Add(warnSer);
             ultraChart.CompositeChart.Series.Add(okSer);
-            _okLayuer.Series.Add(okSer);
+            _okLayer.Series.Add(okSer);
 
             SetScrollBar();
         }
@@ -206,19 +206,19 @@ namespace EventLogConsolidator.Controls
             // Switches to a fixed-width, scrollable chart once a time slot would get less than 70
             // pixels. For example, 12 slots in 700 pixels give about 58 each, so the chart becomes
             // 12 * 70 = 840 pixels wide.
-            if (_okLayuer.Series.Count > 0 && _chartValues != null && _chartValues.Count > 0 && ActualWidth/_chartValues.Count < 70)
+            if (_okLayer.Series.Count > 0 && _chartValues != null && _chartValues.Count > 0 && ActualWidth/_chartValues.Count < 70)
             {
                 ultraChart.Dock = DockStyle.None;
                 // Leaves room for the horizontal scroll bar so the chart fits without a vertical
                 // one.
                 ultraChart.Height = (int)(ActualHeight - SystemParameters.HorizontalScrollBarHeight);
-                ultraChart.Width = _okLayuer.Series.Count * 70;
-                // srollPos stays -1 until the user scrolls, and then the view jumps to the right
+                ultraChart.Width = _okLayer.Series.Count * 70;
+                // scrollPos stays -1 until the user scrolls, and then the view jumps to the right
                 // end. A stored position is clamped because the scroll range may have shrunk since
                 // it was saved.
-                if (srollPos > -1)
+                if (scrollPos > -1)
                 {
-                    controlPanel.AutoScrollPosition = new Point(Math.Min(srollPos,controlPanel.HorizontalScroll.Maximum), 0);
+                    controlPanel.AutoScrollPosition = new Point(Math.Min(scrollPos,controlPanel.HorizontalScroll.Maximum), 0);
                 }
                 else
                 {
@@ -229,7 +229,7 @@ namespace EventLogConsolidator.Controls
             {
                 ultraChart.Dock = DockStyle.Fill;
                 // Forgets the user's position so the next overflow starts at the right end again.
-                srollPos = -1;
+                scrollPos = -1;
             }
             ultraChart.ResumeLayout();
         }
@@ -303,22 +303,22 @@ namespace EventLogConsolidator.Controls
             mainChartArea.Axes.Add(yAxis);
             // Only the ok layer uses the top axis, which shows the series (time slot) labels. The
             // bottom axis hides them and shows the server names.
-            _okLayuer = InitializeLayer(yAxis,mainChartArea,x2Axis);
-            _warnLayuer = InitializeLayer(yAxis, mainChartArea, xAxis);
-            _criticalLayuer = InitializeLayer(yAxis, mainChartArea, xAxis);
+            _okLayer = InitializeLayer(yAxis,mainChartArea,x2Axis);
+            _warnLayer = InitializeLayer(yAxis, mainChartArea, xAxis);
+            _criticalLayer = InitializeLayer(yAxis, mainChartArea, xAxis);
 
             // The add order sets the paint order, critical first and ok last, so the shorter
             // running totals are drawn over the taller ones. Changing it hides the lower bands.
-            ultraChart.CompositeChart.ChartLayers.Add(_criticalLayuer);
-            ultraChart.CompositeChart.ChartLayers.Add(_warnLayuer);
-            ultraChart.CompositeChart.ChartLayers.Add(_okLayuer);
+            ultraChart.CompositeChart.ChartLayers.Add(_criticalLayer);
+            ultraChart.CompositeChart.ChartLayers.Add(_warnLayer);
+            ultraChart.CompositeChart.ChartLayers.Add(_okLayer);
         }
 
         private void controlPanel_Scroll(object sender, System.Windows.Forms.ScrollEventArgs e)
         {
             if (e.ScrollOrientation == System.Windows.Forms.ScrollOrientation.HorizontalScroll)
             {
-                srollPos = e.NewValue;
+                scrollPos = e.NewValue;
             }
         }
 
@@ -379,10 +379,10 @@ namespace EventLogConsolidator.Controls
                                            AxisX = axisX,
                                            AxisY = axisY
                                        };
-            var columnChart3DAppearance =
+            var columnChartAppearance =
                 columnChartLayer.ChartTypeAppearance as ColumnChartAppearance;
-            if (columnChart3DAppearance != null)
-                columnChart3DAppearance.ColumnSpacing = 1;
+            if (columnChartAppearance != null)
+                columnChartAppearance.ColumnSpacing = 1;
             var chartTypeAppearance = columnChartLayer.ChartTypeAppearance as ColumnChartAppearance;
             if (chartTypeAppearance != null)
                 chartTypeAppearance.SeriesSpacing = 2;
@@ -450,13 +450,13 @@ namespace EventLogConsolidator.Controls
             // The arrow paths sit 10 below the popup top and have their tip 8 lower, so
             // subtracting 18 puts the arrow tip on the cursor. The point is taken relative to this
             // control, which the host fills, so it matches the placement target.
-            CustomPopupPlacement placement1 = new CustomPopupPlacement(
+            CustomPopupPlacement placement = new CustomPopupPlacement(
                 PointFromScreen(
                     new System.Windows.Point(p.X - dx, p.Y - 18)),
                 PopupPrimaryAxis.None);
             return new[]
                        {
-                           placement1
+                           placement
                        };
         }
 

@@ -33,13 +33,13 @@ namespace EventLogConsolidator.Controls
         private readonly List<ILogEntryDescriptor> _nativeEvents = new List<ILogEntryDescriptor>();
         private bool _movingWindow;
         private Point _movingOffset;
-        private Action<DateTime, DateTime, Guid> _updateRequst;
+        private Action<DateTime, DateTime, Guid> _updateRequest;
         private DateTime _startDate;
         private DateTime _endDate;
-        private readonly ObservableCollection<object> _leftEvnetsSource = new ObservableCollection<object>();
-        private readonly ObservableCollection<object> _rightEvnetsSource = new ObservableCollection<object>();
-        private string _leftserverId = string.Empty;
-        private string _rightserverId = string.Empty;
+        private readonly ObservableCollection<object> _leftEventsSource = new ObservableCollection<object>();
+        private readonly ObservableCollection<object> _rightEventsSource = new ObservableCollection<object>();
+        private string _leftServerId = string.Empty;
+        private string _rightServerId = string.Empty;
         private LoadingAdorner _loadingAdorner;
         private CustomFilter _selectedFilter;
         private readonly object _cancelLock = new object();
@@ -201,12 +201,12 @@ namespace EventLogConsolidator.Controls
             p.X -= _movingOffset.X;
             p.Y -= _movingOffset.Y;
 
-            Point tmpP = this.SnapToScreenEdge(20, p);
+            Point snapTo = this.SnapToScreenEdge(20, p);
 
-            if (tmpP.X != this.Left || tmpP.Y != this.Top)
+            if (snapTo.X != this.Left || snapTo.Y != this.Top)
             {
-                this.Left = tmpP.X;
-                this.Top = tmpP.Y;
+                this.Left = snapTo.X;
+                this.Top = snapTo.Y;
             }
         }
 
@@ -255,14 +255,14 @@ namespace EventLogConsolidator.Controls
             this.cbLeftServer.DisplayMemberPath = "Value";
             if (servers.Count > 0)
             {
-                _leftserverId = servers.Keys.ElementAt(0);   
+                _leftServerId = servers.Keys.ElementAt(0);   
             }
             this.cbRightServer.ItemsSource = servers;
             this.cbRightServer.SelectedIndex = servers.Count > 1 ? 1 : 0;
             cbRightServer.DisplayMemberPath = "Value";
             if (servers.Count > 0 && cbRightServer.SelectedIndex > -1)
             {
-                _rightserverId = servers.Keys.ElementAt(cbRightServer.SelectedIndex);
+                _rightServerId = servers.Keys.ElementAt(cbRightServer.SelectedIndex);
             }
             dtpStartTime.Format = WinForms.DateTimePickerFormat.Custom;
             dtpStartTime.CustomFormat = string.Format("{0} {1}", CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern,CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern);
@@ -286,10 +286,10 @@ namespace EventLogConsolidator.Controls
             this.dtpEndTime.TextChanged += TimeTextChanged;
             this.dtpEndTime.CloseUp += dtpTime_CloseUp;
             dtpEndTime.DropDown += dtpTime_DropDown;
-            this.lstLeftEntries.ItemsSource = _leftEvnetsSource;
-            this.lstRightEntries.ItemsSource = _rightEvnetsSource;
-            this.NomalizeList(this.lstLeftEntries);
-            this.NomalizeList(this.lstRightEntries);
+            this.lstLeftEntries.ItemsSource = _leftEventsSource;
+            this.lstRightEntries.ItemsSource = _rightEventsSource;
+            this.NormalizeList(this.lstLeftEntries);
+            this.NormalizeList(this.lstRightEntries);
             // The adorners are created only once, even if Loaded fires again. Each one starts
             // collapsed and is shown while loading.
             if(_loadingAdorner == null)
@@ -392,7 +392,7 @@ namespace EventLogConsolidator.Controls
             var checkProps = new[] { CheckLevel, CheckId, CheckLogType, CheckSource };
             // Starting new thread to avoid blocking the main thread
             var thread =
-                new Thread(() => this.DisplayComparingItems(checkProps, events, _leftserverId,_rightserverId)) { IsBackground=true };
+                new Thread(() => this.DisplayComparingItems(checkProps, events, _leftServerId,_rightServerId)) { IsBackground=true };
 
             this.UpdateUiBeforeLoad();
             thread.Start();
@@ -446,9 +446,9 @@ namespace EventLogConsolidator.Controls
         /// </summary>
         /// <param name="checkProps">Compare events by type, ID, log type and source</param>
         /// <param name="events">Events</param>
-        /// <param name="leftSeverId">Server shown in the left list</param>
-        /// <param name="rightSeverId">Server shown in the right list</param>
-        private void DisplayComparingItems(bool[] checkProps, IEnumerable<ILogEntryDescriptor> events, string leftSeverId, string rightSeverId)
+        /// <param name="leftServerId">Server shown in the left list</param>
+        /// <param name="rightServerId">Server shown in the right list</param>
+        private void DisplayComparingItems(bool[] checkProps, IEnumerable<ILogEntryDescriptor> events, string leftServerId, string rightServerId)
         {
             // Cancel may already be set when this thread starts. In that case the controls are
             // only re-enabled and nothing is shown.
@@ -464,10 +464,10 @@ namespace EventLogConsolidator.Controls
             {
                 // When both sides name the same server, every entry of that server is shown on
                 // both sides and marked matched, and the pairing below is skipped.
-                if (leftSeverId.Equals(rightSeverId, StringComparison.InvariantCultureIgnoreCase))
+                if (leftServerId.Equals(rightServerId, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Log.Debug("Compare window: Left and right servers are the same");
-                    var leftItems=events.Where(ev=> ev.ServerId.Equals(leftSeverId,StringComparison.InvariantCultureIgnoreCase)).OrderByDescending(ev => ev.TimeWritten).Select(ev => new ComparingItem(ev) {IsMatched = true}).ToList();
+                    var leftItems=events.Where(ev=> ev.ServerId.Equals(leftServerId,StringComparison.InvariantCultureIgnoreCase)).OrderByDescending(ev => ev.TimeWritten).Select(ev => new ComparingItem(ev) {IsMatched = true}).ToList();
                     leftItems.ForEach(e=>leftItemsSource.Add(e));
                     leftItems.ForEach(e => rightItemsSource.Add(e));
                     this.DisplayItemsOnUI(leftItemsSource, rightItemsSource);
@@ -485,8 +485,8 @@ namespace EventLogConsolidator.Controls
                 }
                 // Each side is compared only against the other side's entries, both taken from the
                 // filtered set.
-                var leftServerMessages = localEvents.Where(ne => ne.ServerId == leftSeverId).ToList();
-                var rightServerMessages = localEvents.Where(ne => ne.ServerId == rightSeverId).ToList();
+                var leftServerMessages = localEvents.Where(ne => ne.ServerId == leftServerId).ToList();
+                var rightServerMessages = localEvents.Where(ne => ne.ServerId == rightServerId).ToList();
 
                 // all items together
                 var allItems = new List<ILogEntryDescriptor>();
@@ -512,13 +512,13 @@ namespace EventLogConsolidator.Controls
                     {
                         break; // Cancel window was pressed
                     }
-                    if (msg.ServerId == leftSeverId)
+                    if (msg.ServerId == leftServerId)
                     {
                         // A matched left entry first fills the oldest waiting left placeholder.
                         // Example: matched R1 and then R2 give rows (_,R1),(_,R2) and
                         // emptyLeftItemsCount 2. A matched L1 then goes to index 2-2 = 0 and L2 to
                         // index 2-1 = 1, so L1 pairs with R1 and L2 with R2.
-                        if (this.ItemHasEquels(checkLevel, checkId, checkLogType, checkSource, msg, rightServerMessages))
+                        if (this.ItemHasEqual(checkLevel, checkId, checkLogType, checkSource, msg, rightServerMessages))
                         {
                             if (leftItemsSource.Count > 0 && emptyLeftItemsCount > 0)
                             {
@@ -547,10 +547,10 @@ namespace EventLogConsolidator.Controls
                         }
                         continue;
                     }
-                    if (msg.ServerId == rightSeverId)
+                    if (msg.ServerId == rightServerId)
                     {
                         // This is the left branch again with the sides swapped.
-                        if (this.ItemHasEquels(checkProps[0], checkProps[1], checkProps[2], checkProps[3], msg, leftServerMessages))
+                        if (this.ItemHasEqual(checkLevel, checkId, checkLogType, checkSource, msg, leftServerMessages))
                         {
                             if (rightItemsSource.Count > 0 && emptyRightItemsCount > 0)
                             {
@@ -663,8 +663,8 @@ namespace EventLogConsolidator.Controls
                                                                }
                                                                else if (!this.Cancel)
                                                                {
-                                                                   _leftEvnetsSource.Clear();
-                                                                   leftItemsSource.ForEach(i => this._leftEvnetsSource.Add(i));
+                                                                   _leftEventsSource.Clear();
+                                                                   leftItemsSource.ForEach(i => this._leftEventsSource.Add(i));
                                                                    // Fit col width.
                                                                    AutoFit(lstLeftEntries);
                                                                }
@@ -685,8 +685,8 @@ namespace EventLogConsolidator.Controls
                                                                }
                                                                else
                                                                {
-                                                                   _rightEvnetsSource.Clear();
-                                                                   rightItemsSource.ForEach(i => this._rightEvnetsSource.Add(i));
+                                                                   _rightEventsSource.Clear();
+                                                                   rightItemsSource.ForEach(i => this._rightEventsSource.Add(i));
                                                                    // Fit col width.
                                                                    AutoFit(lstRightEntries);
                                                                }
@@ -717,7 +717,7 @@ namespace EventLogConsolidator.Controls
             }
         }
 
-        private bool IsItemsEquels(bool checkLevel, bool checkId, bool checkLogType, bool checkSource, ILogEntryDescriptor first, ILogEntryDescriptor second)
+        private bool AreItemsEqual(bool checkLevel, bool checkId, bool checkLogType, bool checkSource, ILogEntryDescriptor first, ILogEntryDescriptor second)
         {
             
             // Entries match when their times lie within TimePeriodComparer.EqualityRangeMinutes of
@@ -747,11 +747,11 @@ namespace EventLogConsolidator.Controls
             return false;
         }
 
-        private bool ItemHasEquels(bool checkLevel, bool checkId, bool checkLogType, bool checkSource, ILogEntryDescriptor item, IEnumerable<ILogEntryDescriptor> items )
+        private bool ItemHasEqual(bool checkLevel, bool checkId, bool checkLogType, bool checkSource, ILogEntryDescriptor item, IEnumerable<ILogEntryDescriptor> items )
         {
             // True when any entry in items matches item. The scan is linear, so each entry costs
             // one pass over the other side's list.
-            return items.Any(i => IsItemsEquels(checkLevel, checkId, checkLogType, checkSource, i, item));
+            return items.Any(i => AreItemsEqual(checkLevel, checkId, checkLogType, checkSource, i, item));
         }
 
         private void TimeTextChanged(object sender, EventArgs e)
@@ -826,7 +826,7 @@ namespace EventLogConsolidator.Controls
         }
         #endregion
 
-        public void NomalizeList(ListView listView)
+        public void NormalizeList(ListView listView)
         {
             if(listView.Visibility == Visibility.Visible)
             {
@@ -854,7 +854,7 @@ namespace EventLogConsolidator.Controls
         public bool? ShowDialog(Window owner, Action<DateTime, DateTime, Guid> updateRequest, List<ServerInfromationWrapper> servers, IEnumerable<CustomFilter> filters)
         {
             this.Owner = owner;
-            this._updateRequst = updateRequest;
+            this._updateRequest = updateRequest;
             
             if(null != servers && servers.Count() > 0)
             {
@@ -872,7 +872,7 @@ namespace EventLogConsolidator.Controls
             // Runs on the worker thread started by RequestEvents, so the callback does not block
             // the UI.
             this.ComparingInProgress = true;
-            if(this._updateRequst != null)
+            if(this._updateRequest != null)
             {
                 lock(this._cancelLock)
                 {
@@ -884,7 +884,7 @@ namespace EventLogConsolidator.Controls
                     this._eventsReceived = false;
                 }
                 Log.Debug("Compare window: New items requested");
-                this._updateRequst(startDate, endDate, this._currentRequestIdentifier);
+                this._updateRequest(startDate, endDate, this._currentRequestIdentifier);
             }
         }
 
@@ -935,30 +935,30 @@ namespace EventLogConsolidator.Controls
             var childBorder = VisualTreeHelper.GetChild(listView, 0) as Decorator;
             if (childBorder != null)
             {
-                var scrlViewer = childBorder.Child as ScrollViewer;
+                var scrollViewer = childBorder.Child as ScrollViewer;
                 if(sender == this.lstLeftEntries)
                 {
-                    var rvWiever = ((Decorator)VisualTreeHelper.GetChild(this.lstRightEntries, 0)).Child as ScrollViewer;
-                    if(scrlViewer != null)
+                    var rightViewer = ((Decorator)VisualTreeHelper.GetChild(this.lstRightEntries, 0)).Child as ScrollViewer;
+                    if(scrollViewer != null)
                     {
-                        Scroll(rvWiever, scrlViewer.VerticalOffset, scrlViewer.HorizontalOffset);
+                        Scroll(rightViewer, scrollViewer.VerticalOffset, scrollViewer.HorizontalOffset);
                     }
                 }
                 else
                 {
-                    var lvWiever = ((Decorator)VisualTreeHelper.GetChild(this.lstLeftEntries, 0)).Child as ScrollViewer;
-                    if(scrlViewer != null)
+                    var leftViewer = ((Decorator)VisualTreeHelper.GetChild(this.lstLeftEntries, 0)).Child as ScrollViewer;
+                    if(scrollViewer != null)
                     {
-                        Scroll(lvWiever, scrlViewer.VerticalOffset, scrlViewer.HorizontalOffset);
+                        Scroll(leftViewer, scrollViewer.VerticalOffset, scrollViewer.HorizontalOffset);
                     }
                 }
             }
         }
 
-        private static void Scroll(ScrollViewer scrollViewer, double verticalOfset, double horizontalOfset)
+        private static void Scroll(ScrollViewer scrollViewer, double verticalOffset, double horizontalOffset)
         {
-            scrollViewer.ScrollToVerticalOffset(verticalOfset);
-            scrollViewer.ScrollToHorizontalOffset(horizontalOfset);
+            scrollViewer.ScrollToVerticalOffset(verticalOffset);
+            scrollViewer.ScrollToHorizontalOffset(horizontalOffset);
         }
         /// <summary>
         /// Refreshes data after left or right server was changed.
@@ -967,8 +967,8 @@ namespace EventLogConsolidator.Controls
         {
             if(cbRightServer.SelectedValue != null && cbLeftServer.SelectedValue != null)
             {
-                _leftserverId = ((KeyValuePair<string, string>)cbLeftServer.SelectedValue).Key;
-                _rightserverId = ((KeyValuePair<string, string>)cbRightServer.SelectedValue).Key;
+                _leftServerId = ((KeyValuePair<string, string>)cbLeftServer.SelectedValue).Key;
+                _rightServerId = ((KeyValuePair<string, string>)cbRightServer.SelectedValue).Key;
             }
         }
 
@@ -1076,7 +1076,7 @@ namespace EventLogConsolidator.Controls
                                           User = logitem.UserName,
                                           Level = LogEntryWrapper.GetLevel(logitem)
                                       };
-                     };
+                     }
                      // This runs on a worker thread, so the control is updated through the
                      // Dispatcher.
                      Dispatcher.BeginInvoke(new Action(() =>

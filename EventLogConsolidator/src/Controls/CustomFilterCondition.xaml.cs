@@ -74,13 +74,13 @@ namespace EventLogConsolidator.Controls
             get
             {
                 // Assumes a left item is selected; the constructor always sets one.
-                var col = (FilterColums)((ComboBoxItem)this.cbLeftOpeand.SelectedItem).Content;
-                var v = this.cbRightOpeand.SelectedItem;
+                var col = (FilterColums)((ComboBoxItem)this.cbLeftOperand.SelectedItem).Content;
+                var rightValue = this.cbRightOperand.SelectedItem;
                 // EventId values are typed into the text box, because its combo box is hidden;
                 // every other column takes the combo box selection.
                 if (col == FilterColums.EventId)
-                    v = this.tbRightOpeand.Text;
-                return new DataLayer.BinaryLogic.CustomCondition(col, DataLayer.BinaryLogic.Operand.Is, v);
+                    rightValue = this.tbRightOperand.Text;
+                return new DataLayer.BinaryLogic.CustomCondition(col, DataLayer.BinaryLogic.Operand.Is, rightValue);
             }
         }
 
@@ -119,18 +119,18 @@ namespace EventLogConsolidator.Controls
         {
             _sources = sources;
             _logtypes = logtypes;
-            cbLeftOpeand.Items.Add(new ComboBoxItem { Content = FilterColums.EventId });
-            cbLeftOpeand.Items.Add(new ComboBoxItem { Content = FilterColums.Level });
+            cbLeftOperand.Items.Add(new ComboBoxItem { Content = FilterColums.EventId });
+            cbLeftOperand.Items.Add(new ComboBoxItem { Content = FilterColums.Level });
             // Disabled when there are no log types, so the user cannot choose a column with
             // nothing to match.
-            cbLeftOpeand.Items.Add(new ComboBoxItem { Content = FilterColums.LogType, IsEnabled = (logtypes != null && logtypes.Count() > 0) });
-            cbLeftOpeand.Items.Add(new ComboBoxItem { Content = FilterColums.Source, IsEnabled = (sources != null && sources.Count() > 0) });
+            cbLeftOperand.Items.Add(new ComboBoxItem { Content = FilterColums.LogType, IsEnabled = (logtypes != null && logtypes.Count() > 0) });
+            cbLeftOperand.Items.Add(new ComboBoxItem { Content = FilterColums.Source, IsEnabled = (sources != null && sources.Count() > 0) });
 
             // Relies on the items above being added in the numeric order of FilterColums, so the
             // enum value can serve as an index. Setting it raises SelectionChanged, which resets
             // the right side with no value; the next call must come after it so the saved value
             // wins.
-            cbLeftOpeand.SelectedIndex = (int)customCondition.LeftOperational;
+            cbLeftOperand.SelectedIndex = (int)customCondition.LeftOperational;
             UpdateUI(customCondition.LeftOperational, customCondition.RightOperational);
 
         }
@@ -143,38 +143,38 @@ namespace EventLogConsolidator.Controls
         {
 
             // Reset to the combo box first so that only EventId has to switch to the text box.
-            this.cbRightOpeand.Visibility = Visibility.Visible;
-            this.tbRightOpeand.Visibility = Visibility.Hidden;
+            this.cbRightOperand.Visibility = Visibility.Visible;
+            this.tbRightOperand.Visibility = Visibility.Hidden;
 
             switch (column)
             {
                 case FilterColums.EventId:
-                    this.cbRightOpeand.Visibility = Visibility.Hidden;
-                    this.tbRightOpeand.Visibility = Visibility.Visible;
+                    this.cbRightOperand.Visibility = Visibility.Hidden;
+                    this.tbRightOperand.Visibility = Visibility.Visible;
                     if (selected != null)
-                        this.tbRightOpeand.Text = selected.ToString();
+                        this.tbRightOperand.Text = selected.ToString();
                     break;
                 case FilterColums.Level:
                     // Level values are the names of EventLogEntryType, held as strings.
-                    this.cbRightOpeand.ItemsSource = Enum.GetNames(typeof(EventLogEntryType));
+                    this.cbRightOperand.ItemsSource = Enum.GetNames(typeof(EventLogEntryType));
                     break;
                 case FilterColums.LogType:
-                    this.cbRightOpeand.ItemsSource = this._logtypes;
+                    this.cbRightOperand.ItemsSource = this._logtypes;
                     break;
                 case FilterColums.Source:
-                    this.cbRightOpeand.ItemsSource = this._sources;
+                    this.cbRightOperand.ItemsSource = this._sources;
                     break;
             }
             // With no value, the first entry of the new list is preselected.
             if (selected == null)
-                this.cbRightOpeand.SelectedIndex = 0;
+                this.cbRightOperand.SelectedIndex = 0;
             else
-                this.cbRightOpeand.SelectedItem = selected;
+                this.cbRightOperand.SelectedItem = selected;
         }
 
-        private void cbLeftOpeand_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void cbLeftOperand_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var col = (FilterColums)((ComboBoxItem)this.cbLeftOpeand.SelectedItem).Content;
+            var col = (FilterColums)((ComboBoxItem)this.cbLeftOperand.SelectedItem).Content;
             UpdateUI(col, null);
         }
 
@@ -193,8 +193,8 @@ namespace EventLogConsolidator.Controls
         {
             _sources = sources;
             _logtypes = logtypes;
-            (cbLeftOpeand.Items[2] as ComboBoxItem).IsEnabled = (_logtypes != null && _logtypes.Count() > 0);
-            (cbLeftOpeand.Items[3] as ComboBoxItem).IsEnabled = (_sources != null && _sources.Count() > 0);
+            (cbLeftOperand.Items[(int)FilterColums.LogType] as ComboBoxItem).IsEnabled = (_logtypes != null && _logtypes.Count() > 0);
+            (cbLeftOperand.Items[(int)FilterColums.Source] as ComboBoxItem).IsEnabled = (_sources != null && _sources.Count() > 0);
         }
     }
 

@@ -23,7 +23,7 @@ namespace EventLogConsolidator.Controls
 
         public CustomFilter Filter { get; private set; }
 
-        private IEnumerable<string> _soureces = new List<string>();
+        private IEnumerable<string> _sources = new List<string>();
         private IEnumerable<string> _logtypes = new List<string>();
 
         public CustomFilterWindow()
@@ -35,11 +35,11 @@ namespace EventLogConsolidator.Controls
         /// The filterNames list is kept by reference. LoadCustomFilter may remove the edited
         /// filter's name from it, which also changes the caller's list.
         /// </summary>
-        public CustomFilterWindow(Window owner, List<string> filterNames, CustomFilter filter, List<string> logtypes, List<string> soureces) : this()
+        public CustomFilterWindow(Window owner, List<string> filterNames, CustomFilter filter, List<string> logtypes, List<string> sources) : this()
         {
             this.Owner = owner;
             this.Filter = filter;
-            _soureces = soureces;
+            _sources = sources;
             _logtypes = logtypes;
             this.ExistingFilters = filterNames;
             LoadCustomFilter();
@@ -93,7 +93,7 @@ namespace EventLogConsolidator.Controls
             // first condition lands in row 0.
             var row = new RowDefinition { Height = GridLength.Auto };
             grdConditionContainer.RowDefinitions.Add(row);
-            var conditionControl = new CustomFilterCondition(cond, _soureces, _logtypes)
+            var conditionControl = new CustomFilterCondition(cond, _sources, _logtypes)
             {
                 Margin = new Thickness(0, 5, 0, 0),
             };
@@ -144,23 +144,23 @@ namespace EventLogConsolidator.Controls
 
             // Renumbers the rows 0..n-1 in child order, so no gap remains and later deletes target
             // the right definition. The row that becomes the first hides its "or" marker.
-            int RowIndex = 0;
+            int rowIndex = 0;
             foreach (var item in this.grdConditionContainer.Children)
             {
                 CustomFilterCondition childInView = item as CustomFilterCondition;
                 if (childInView != null)
                 {
-                    childInView.SetValue(Grid.RowProperty, RowIndex);
-                    if (RowIndex == 0)
+                    childInView.SetValue(Grid.RowProperty, rowIndex);
+                    if (rowIndex == 0)
                     {
                         childInView.IsOrVisible = Visibility.Hidden;
                     }
-                    RowIndex++;
+                    rowIndex++;
                 }
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnOk_Click(object sender, RoutedEventArgs e)
         {
             // The name is checked before UpdateFilter, so a rejected name leaves Filter unchanged
             // and the dialog open.
@@ -195,7 +195,7 @@ namespace EventLogConsolidator.Controls
         {
             // The binding uses Explicit updates, so the rule runs only here. It must receive the
             // current name list before UpdateSource.
-            this.filterNamesValdationRule.ExistingNames = this.ExistingFilters;
+            this.filterNamesValidationRule.ExistingNames = this.ExistingFilters;
             this.tbFiltername.GetBindingExpression(TextBox.TextProperty).UpdateSource();
             return !this.tbFiltername.GetBindingExpression(TextBox.TextProperty).HasError;
         }
@@ -218,17 +218,17 @@ namespace EventLogConsolidator.Controls
         /// <summary>
         /// Stores the lists for rows added later and pushes them to every existing row.
         /// </summary>
-        internal void SetLogTypesAndSources(List<string> logtypes, List<string> soureces)
+        internal void SetLogTypesAndSources(List<string> logtypes, List<string> sources)
         {
             _logtypes = logtypes;
-            _soureces = soureces;
+            _sources = sources;
 
             foreach (var item in this.grdConditionContainer.Children)
             {
                 CustomFilterCondition childInView = item as CustomFilterCondition;
                 if (childInView != null)
                 {
-                    childInView.SetLogTypesAndSources(logtypes, soureces);
+                    childInView.SetLogTypesAndSources(logtypes, sources);
                 }
             }
         }

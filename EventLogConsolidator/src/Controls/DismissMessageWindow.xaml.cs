@@ -28,7 +28,7 @@ namespace EventLogConsolidator.Controls
             tbContent.Text = string.Format("If you choose 'Yes' all events with ID {0} for {1} will be hidden.", eventID, source);
         }   
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnYes_Click(object sender, RoutedEventArgs e)
         {
             // Makes ShowDialog return true; WPF throws if this window was not opened with
             // ShowDialog.

@@ -80,16 +80,16 @@ namespace EventLogConsolidator.Controls
 
         public int MaxCollectionCount { get; set; }
 
-        private EtitableListboxType _etitableListboxType;
+        private EtitableListboxType _listType;
         public EtitableListboxType ListType 
         {
             get
             {
-                return _etitableListboxType;
+                return _listType;
             }
             set
             {
-                _etitableListboxType = value;
+                _listType = value;
             }
             
         }
@@ -110,11 +110,11 @@ namespace EventLogConsolidator.Controls
         /// <summary>
         /// When no filter dialog is open, the log types and sources are dropped.
         /// </summary>
-        public void SetSoursecAndType(List<string> logtypes, List<string> soureces)
+        public void SetSourcesAndTypes(List<string> logtypes, List<string> sources)
         {
             if (_filterDialog!=null)
             {
-                _filterDialog.SetLogTypesAndSources(logtypes, soureces);
+                _filterDialog.SetLogTypesAndSources(logtypes, sources);
             }
         }
 
@@ -253,12 +253,12 @@ namespace EventLogConsolidator.Controls
             }
         }
 
-        private void BtnSilensingClick(object sender, RoutedEventArgs e)
+        private void BtnSilencingClick(object sender, RoutedEventArgs e)
         {
             var contextMenu = FindResource("mnSilencingKey") as ContextMenu;
             if (contextMenu != null)
             {
-                contextMenu.PlacementTarget = btnSilensing;
+                contextMenu.PlacementTarget = btnSilencing;
                 contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
                 contextMenu.IsOpen = true;
             }
@@ -295,9 +295,9 @@ namespace EventLogConsolidator.Controls
             {
                 // Only the selected entries that actually need to change are sent. If all of them
                 // already have alerting on, the request still goes out, with an empty list.
-                var alertIndxs = lstAlertsList.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => !w.Alert).Select(el=> el as IEventLog).ToList();
+                var alerts = lstAlertsList.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => !w.Alert).Select(el=> el as IEventLog).ToList();
 
-                OnActionRequest(ControlRequest.AlertOn, alertIndxs);
+                OnActionRequest(ControlRequest.AlertOn, alerts);
             }
         }
 
@@ -307,8 +307,8 @@ namespace EventLogConsolidator.Controls
         {
             if (_listBox != null && _listBox.SelectedIndex > -1)
             {
-                var alertIndxs = _listBox.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => w.Alert).Select(el => el as IEventLog).ToList();
-                OnActionRequest(ControlRequest.AlertOff, alertIndxs);
+                var alerts = _listBox.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => w.Alert).Select(el => el as IEventLog).ToList();
+                OnActionRequest(ControlRequest.AlertOff, alerts);
             }
         }
 
@@ -316,8 +316,8 @@ namespace EventLogConsolidator.Controls
         {
             if (_listBox != null && _listBox.SelectedIndex > -1)
             {
-                var alertIndxs = lstAlertsList.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => w.Silenced).Select(el => el as IEventLog).ToList();
-                OnActionRequest(ControlRequest.SilenceOff, alertIndxs);
+                var alerts = lstAlertsList.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => w.Silenced).Select(el => el as IEventLog).ToList();
+                OnActionRequest(ControlRequest.SilenceOff, alerts);
             }
         }
 
@@ -325,15 +325,14 @@ namespace EventLogConsolidator.Controls
         {
             if (_listBox != null && _listBox.SelectedIndex > -1)
             {
-                var alertIndxs = _listBox.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => !w.Silenced).Select(el => el as IEventLog).ToList();
-                OnActionRequest(ControlRequest.SilenceOn, alertIndxs);
+                var alerts = _listBox.SelectedItems.ToIndexedDictionary<AlertDescriptor>().Values.Where(w => !w.Silenced).Select(el => el as IEventLog).ToList();
+                OnActionRequest(ControlRequest.SilenceOn, alerts);
             }
         }
 
         private void BtnAddFilterClick(object sender, RoutedEventArgs e)
         {
-           int max = Math.Max(_maxCount, Items.Count) + 1;
-           _maxCount = max;
+           _maxCount = Math.Max(_maxCount, Items.Count) + 1;
            var pw = this.GetVisualParent<Window>();
             // Every entry in Items is cast to CustomFilter, so this control may only hold filters
             // when it is in filter mode.
@@ -348,7 +347,7 @@ namespace EventLogConsolidator.Controls
 
                 OnActionRequest(ControlRequest.AddFilter, _filterDialog.Filter);
             }
-            // SetSoursecAndType forwards data only while a dialog is referenced here, meaning
+            // SetSourcesAndTypes forwards data only while a dialog is referenced here, meaning
             // between its creation and the close of ShowDialog.
             _filterDialog = null;
         }

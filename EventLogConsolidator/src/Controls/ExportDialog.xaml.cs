@@ -121,10 +121,10 @@ namespace EventLogConsolidator.Controls
         /// Validates the inputs.
         /// </summary>
         /// <returns></returns>
-        private bool ValidateInputs(out ExportColumnsTypes colomns)
+        private bool ValidateInputs(out ExportColumnsTypes columns)
         {
             // Image export leaves this as None because the image path does not use columns.
-            colomns = ExportColumnsTypes.None;
+            columns = ExportColumnsTypes.None;
             if (string.IsNullOrEmpty(this.txFilePath.Text.Trim()))
             {
                 this.txFilePath.BorderBrush = Brushes.Red;
@@ -156,27 +156,27 @@ namespace EventLogConsolidator.Controls
             {
                 if (this.cbLevel.IsChecked == true && this.cbLevel.IsChecked != null)
                 {
-                    colomns = colomns | ExportColumnsTypes.Level;
+                    columns = columns | ExportColumnsTypes.Level;
                 }
                 if (this.cbServer.IsChecked == true && this.cbServer.IsChecked != null)
                 {
-                    colomns = colomns | ExportColumnsTypes.Server;
+                    columns = columns | ExportColumnsTypes.Server;
                 }
                 if (this.cbDateTime.IsChecked == true && this.cbDateTime.IsChecked != null)
                 {
-                    colomns = colomns | ExportColumnsTypes.DateTime;
+                    columns = columns | ExportColumnsTypes.DateTime;
                 }
                 if (this.cbLogType.IsChecked == true && this.cbLogType.IsChecked != null)
                 {
-                    colomns = colomns | ExportColumnsTypes.LogType;
+                    columns = columns | ExportColumnsTypes.LogType;
                 }
                 if (this.cbSource.IsChecked == true && this.cbSource.IsChecked != null)
                 {
-                    colomns = colomns | ExportColumnsTypes.Source;
+                    columns = columns | ExportColumnsTypes.Source;
                 }
                 if (this.cbDescription.IsChecked == true && this.cbDescription.IsChecked != null)
                 {
-                    colomns = colomns | ExportColumnsTypes.Description;
+                    columns = columns | ExportColumnsTypes.Description;
                 }
 
                 // In selected-columns mode at least one column is required; the warning is shown
@@ -196,7 +196,7 @@ namespace EventLogConsolidator.Controls
             else if (this.rbExportAll.IsChecked == true && this.rbExportAll.IsChecked != null)
             {
                 // Export all sets every column flag.
-                colomns = ExportColumnsTypes.Level | ExportColumnsTypes.Server | ExportColumnsTypes.DateTime | ExportColumnsTypes.LogType | ExportColumnsTypes.Source | ExportColumnsTypes.Description;
+                columns = ExportColumnsTypes.Level | ExportColumnsTypes.Server | ExportColumnsTypes.DateTime | ExportColumnsTypes.LogType | ExportColumnsTypes.Source | ExportColumnsTypes.Description;
             }
 
             return true;
@@ -237,11 +237,11 @@ namespace EventLogConsolidator.Controls
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void btnExport_Click(object sender, RoutedEventArgs e)
         {
-            ExportColumnsTypes colomns;
+            ExportColumnsTypes columns;
             string message = string.Empty;
 
             // Short-circuit: the overwrite question is asked only once the inputs are valid.
-            if (ValidateInputs(out colomns)
+            if (ValidateInputs(out columns)
                 && ConfirmRewrite(this.txFilePath.Text.Trim()))
             {
                 if (this.rbExportToImage.IsChecked == true
@@ -271,7 +271,7 @@ namespace EventLogConsolidator.Controls
                     // TextBox, which belongs to the UI thread.
                     string filepath = this.txFilePath.Text.Trim();
                     Thread bgThread = new Thread(() =>
-                        ExportData(filepath, colomns));
+                        ExportData(filepath, columns));
                     // A background thread does not keep the process alive if the application exits
                     // mid-export.
                     bgThread.IsBackground = true;

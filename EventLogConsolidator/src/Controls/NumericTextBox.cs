@@ -36,7 +36,7 @@ namespace EventLogConsolidator.Controls
 
         #endregion
         
-        #region Propertys
+        #region Properties
 
         public int? MinValue
         {
@@ -90,22 +90,22 @@ namespace EventLogConsolidator.Controls
         #region Private Helper methods
 
         /// <summary>
-        /// Returns if the data, being hypotheticallt input is valid
+        /// Returns if the data, being hypothetically input is valid
         /// </summary>
         private bool IsTextValid(string newText)
         {
             bool retVal = true;
             // Builds the text as it would be after the selection is replaced, e.g. Text "125",
             // selection start 1 length 1, input "9" gives "195".
-            string hypothenticalText = this.Text.Remove(this.SelectionStart, this.SelectionLength);
-            hypothenticalText = hypothenticalText.Insert(this.SelectionStart, newText);
+            string hypotheticalText = this.Text.Remove(this.SelectionStart, this.SelectionLength);
+            hypotheticalText = hypotheticalText.Insert(this.SelectionStart, newText);
 
             // The whole result must parse, so a lone "-" is rejected and a sign cannot be typed as
             // the first character of an empty box.
-            retVal = this.IsNumericText(hypothenticalText) && this.IsInRange(hypothenticalText);
+            retVal = this.IsNumericText(hypotheticalText) && this.IsInRange(hypotheticalText);
 
             //we are not allowing leading zeros
-            if (retVal && hypothenticalText.Length > 1 && hypothenticalText[0] == '0' && char.IsDigit(hypothenticalText[1]))
+            if (retVal && hypotheticalText.Length > 1 && hypotheticalText[0] == '0' && char.IsDigit(hypotheticalText[1]))
             {
                 // "07" is rejected while "0" on its own and a fraction such as "0.5" are accepted.
                 retVal = false;

@@ -27,7 +27,7 @@ namespace EventLogConsolidator.Controls
 
         public static readonly DependencyProperty TaskDescriptionProperty =
             DependencyProperty.Register("TaskDescription", typeof(String), typeof(TaskProgressControl),
-                new PropertyMetadata((d, e) => ((TaskProgressControl)d).tbTaskDestription.Text = (string)e.NewValue));
+                new PropertyMetadata((d, e) => ((TaskProgressControl)d).tbTaskDescription.Text = (string)e.NewValue));
 
         #endregion
 
@@ -44,15 +44,15 @@ namespace EventLogConsolidator.Controls
                     // When there is no status the icon is hidden and the text takes the full
                     // width. Otherwise room is left for icon, margin and scroll bar. Example: 300
                     // - 16 - 5 - 17 = 262.
-                    this.tbTaskDestription.Width = (this.Status == TaskProcessStatus.None) ?
+                    this.tbTaskDescription.Width = (this.Status == TaskProcessStatus.None) ?
                         arrangeBounds.Width :
-                        arrangeBounds.Width - this.LoadingImage.Width - this.tbTaskDestription.Margin.Left - SystemParameters.ScrollWidth;
+                        arrangeBounds.Width - this.LoadingImage.Width - this.tbTaskDescription.Margin.Left - SystemParameters.ScrollWidth;
                 }
 
                 // Keeps the top of wrapped text in view after each arrange.
                 this.scrollViewer.ScrollToTop();
                 this.InvalidateVisual();
-                this.tbTaskDestription.InvalidateVisual();
+                this.tbTaskDescription.InvalidateVisual();
             }
             catch
             {
@@ -130,7 +130,7 @@ namespace EventLogConsolidator.Controls
             // A null style is ignored and the current style is kept.
             if (style != null)
             {
-                this.tbTaskDestription.Style = style;
+                this.tbTaskDescription.Style = style;
             }
         }
 
@@ -144,7 +144,7 @@ namespace EventLogConsolidator.Controls
             if (SupportBackground)
             {
                 this.Background = brush;
-                this.tbTaskDestription.Foreground = foreground;
+                this.tbTaskDescription.Foreground = foreground;
             }
         }
     }
